@@ -1,0 +1,7 @@
+using Microsoft.Extensions.Logging;
+
+namespace Veltedor.Modules.Logging;
+
+public partial class LogRecorder : ILogger
+{
+}

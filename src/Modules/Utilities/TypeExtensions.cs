@@ -1,0 +1,78 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+
+namespace Veltedor.Modules.Utilities;
+
+public static class TypeExtensions
+{
+    extension(Type type)
+    {
+        // A generic type definition matches any constructed form, e.g. IList<> matches IList<int>.
+        public bool TryMatchInterface(Type interfaceType, [NotNullWhen(true)] out Type? matchedInterfaceType)
+        {
+            var isGeneric = interfaceType.IsGenericTypeDefinition;
+            
+            if (type == interfaceType || isGeneric && type.IsGenericType
+                                      && type.GetGenericTypeDefinition() == interfaceType)
+            {
+                matchedInterfaceType = type;
+                
+                return true;
+            }
+
+            // GetInterface looks up by simple name and throws AmbiguousMatchException when several
+            // constructed forms share it.
+            matchedInterfaceType = type.GetInterface(interfaceType.Name);
+            if (matchedInterfaceType == null)
+                return false;
+            
+            if (matchedInterfaceType == interfaceType)
+                return true;
+
+            // Name match with matching genericity is accepted without comparing the definition.
+            if (matchedInterfaceType.IsGenericType == isGeneric)
+                return true;
+            
+            // Fallback scan compares definitions or exact types when the name lookup did not
+            // settle it.
+            foreach (var interfaces in type.GetInterfaces())
+            {
+                if (isGeneric)
+                {
+                    if (!interfaces.IsGenericType)
+                        continue;
+
+                    if (interfaces.GetGenericTypeDefinition() != interfaceType)
+                        continue;
+                    
+                    matchedInterfaceType = interfaces;
+                    
+                    return true;
+                }
+                
+                if (interfaces != interfaceType)
+                    continue;
+                
+                matchedInterfaceType = interfaces;
+                    
+                return true;
+            }
+            
+            matchedInterfaceType = null;
+            
+            return false;
+        }
+    }
+
+    private static TObject? GenericGetDefaultValue<TObject>() => default(TObject);
+    
+    extension(Type type)
+    {
+        // Invokes default(T) through reflection, giving null for reference types and a zeroed box
+        // for value types.
+        public object? GetDefaultValue() => typeof(TypeExtensions)
+            .GetMethod(nameof(GenericGetDefaultValue), BindingFlags.NonPublic | BindingFlags.Static)!
+            .MakeGenericMethod(type)
+            .Invoke(null, null);
+    }
+}
