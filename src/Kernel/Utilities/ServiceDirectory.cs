@@ -74,6 +74,29 @@ public class ServiceDirectory
         return _coreServices.TryRemove(type, out var instance) ? instance : null;
     }
 
+    /// <summary>
+    /// Installs a new user <see cref="Service"/> instance.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="Service"/> to install.</param>
+    /// <returns>The created <see cref="Service"/> instance.</returns>
+    public Service InstallService(Type type)
+    {
+        if (!type.IsAssignableTo(typeof(Service)))
+            throw new ArgumentException($"Invalid service type: \"{type.Name}\" is not derived from {nameof(Service)}.");
+        // A user service is a workspace object, so the workspace creates and tracks it.
+        var instance = (Service)_workspace.CreateObject(type);
+        _userServices[type] = instance;
+        return instance;
+    }
+
+    /// <summary>
+    /// Uninstalls an existing user <see cref="Service"/> instance and deletes its object.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="Service"/> to uninstall.</param>
+    /// <returns><see langword="true"/> when the <see cref="Service"/> has been uninstalled; <see langword="false"/> when the <see cref="Service"/> is not found.</returns>
+    public bool UninstallService(Type type)
+        => _userServices.TryRemove(type, out var instance) && _workspace.DeleteObject(instance.Identifier);
+
     private readonly ConcurrentDictionary<Type, WorkspaceService> _coreServices;
 
     private readonly ConcurrentDictionary<Type, Service> _userServices;

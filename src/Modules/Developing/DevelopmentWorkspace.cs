@@ -154,9 +154,9 @@ public class DevelopmentWorkspace : IWorkspace
     /// Reaches the non-public Startup of WorkspaceService without reflection; the Name must match
     /// that method's name.
     /// </summary>
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = nameof(WorkspaceService.Startup))]
+    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "Startup")]
     private static extern Task StartupWorkspaceService(WorkspaceService service);
 
-    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = nameof(WorkspaceService.Shutdown))]
+    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "Shutdown")]
     private static extern Task ShutdownWorkspaceService(WorkspaceService service);
 }

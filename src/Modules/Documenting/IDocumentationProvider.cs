@@ -60,6 +60,13 @@ public interface IEntry
 }
 
 /// <summary>
+/// Provides documentation for a member entry, such as a field, property or event.
+/// </summary>
+public interface IMemberEntry : IEntry
+{
+}
+
+/// <summary>
 /// Provides documentation for a method entry.
 /// </summary>
 public interface IMethodEntry : IEntry
@@ -115,4 +122,11 @@ public interface IExceptionEntry
     /// Gets the description for this exception type.
     /// </summary>
     string Description { get; }
+}
+
+/// <summary>
+/// Provides documentation for a type entry; a type documents type parameters as a method does.
+/// </summary>
+public interface ITypeEntry : IMethodEntry
+{
 }

@@ -34,16 +34,14 @@ internal static class EventTriggerCompiler
 			delegateInvoker.GetParameters().Select(parameter => parameter.ParameterType).ToArray());
 		var code = invokerBuilder.GetILGenerator();
 
-		var methodGetEnumerator = typeof(IEnumerable<>).MakeGenericType(delegateType).GetMethod(nameof(IEnumerable<object>.GetEnumerator))!;
-
+		// EmitForEach takes the enumerator itself, so the loader only leaves the handler sequence.
 		code.EmitForEach(delegateType,
-			emitEnumerable: _ =>
+			enumeratorLoader: _ =>
 			{
 				code.LoadArgument0();
 				code.LoadField(fieldEvent);
-				code.CallVirtual(methodGetEnumerator);
 			},
-			emitIteration: _ =>
+			enumerationAction: _ =>
 			{
 				// Argument 0 is the trigger instance, so the delegate's own arguments start at
 				// index 1. For example, a two-parameter delegate loads arguments 1 and 2.

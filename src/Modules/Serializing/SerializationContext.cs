@@ -3,8 +3,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Veltedor.Modules.Documenting;
 using Veltedor.Modules.Injecting;
-using Veltedor.Modules.Serializing.Serializers.Command;
-using Veltedor.Modules.Serializing.Serializers.Generated;
 using Veltedor.Modules.Serializing.Serializers.Primitives;
 using Veltedor.Modules.Serializing.Utilities;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Veltedor.Modules.Serializing.Utilities;
-using Veltedor.Services.Plugins;
 
 namespace Veltedor.Modules.Serializing;
 

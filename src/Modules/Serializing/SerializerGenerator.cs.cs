@@ -408,7 +408,7 @@ public static class SerializerGenerator
             _variableDocumentationEntry = _code.DeclareLocal(typeof(IEntry));
 
             _code.Emit(OpCodes.Ldarg_1);
-            _code.Emit(OpCodes.Ldc_I4, (int)DataSetType.Dictionary);
+            _code.Emit(OpCodes.Ldc_I4, (int)SchemaType.Object);
             _code.Emit(OpCodes.Callvirt, typeof(SchemaWriter).GetMethod("DefineType")!);
 
             EmitWriteName("properties");

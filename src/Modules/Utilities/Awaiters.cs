@@ -12,6 +12,16 @@ public interface IAwaiter<out TResult> : ICriticalNotifyCompletion
     TResult GetResult();
 }
 
+/// <summary>
+/// Awaiter contract for awaitables that complete without a result.
+/// </summary>
+public interface IAwaiter : ICriticalNotifyCompletion
+{
+    bool IsCompleted { get; }
+
+    void GetResult();
+}
+
 public interface IAwaitable<out TResult>
 {
     IAwaiter<TResult> GetAwaiter();

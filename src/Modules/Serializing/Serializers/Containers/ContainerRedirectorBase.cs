@@ -30,6 +30,22 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
             schema.DefineArrayItems(elementSerializer);
         }
 
+        public void LoadSnapshot(ref TTarget target, SnapshotReader reader)
+        {
+            // A stored null leaves the target null, as it does for the mutable containers.
+            if (reader.GetCurrentBsonType() == BsonType.Null)
+            {
+                target = default!;
+                return;
+            }
+
+            // A target that already is the underlying container is filled in place; any other is
+            // replaced by a new one.
+            if (target is not TUnderlying underlying) NewInstance(out underlying, []);
+            TLoader.Load(underlying, reader, elementSerializer);
+            target = underlying;
+        }
+
         public void SaveSnapshot(in TTarget target, SnapshotWriter writer)
         {
             // A null container is stored as BSON null rather than an empty array, so null and

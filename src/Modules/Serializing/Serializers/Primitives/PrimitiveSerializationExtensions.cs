@@ -1,5 +1,4 @@
 using Veltedor.Modules.Serializing.Serializers.Containers;
-using Veltedor.Modules.Serializing.Serializers.Scripting;
 using System;
 
 namespace Veltedor.Modules.Serializing.Serializers.Primitives
