@@ -22,8 +22,10 @@ public static class EntryName
 
 		// Members of constructed generic types and generic method instances are named by their
 		// definitions, as the compiler names them.
-		if (member.DeclaringType!.IsConstructedGenericType || member is MethodInfo { IsConstructedGenericMethod: true })
-			member = member.Module.ResolveMember(member.MetadataToken)!;
+		if (member is MethodInfo { IsConstructedGenericMethod: true } instance)
+			member = instance.GetGenericMethodDefinition();
+		if (member.DeclaringType!.IsConstructedGenericType)
+			member = member.DeclaringType.GetGenericTypeDefinition().GetMemberWithSameMetadataDefinitionAs(member);
 
 		// Explicit interface implementations keep their dots as '#', and ".ctor" becomes "#ctor".
 		var name = GetTypeName(member.DeclaringType!, false) + "." + member.Name.Replace('.', '#');
@@ -32,7 +34,7 @@ public static class EntryName
 		{
 			MethodBase method => "M:" + name + (method.IsGenericMethod ? "``" + method.GetGenericArguments().Length : "")
 			                     + GetParameterList(method.GetParameters())
-			                     + (method.Name is "op_Implicit" or "op_Explicit" ? "~" + GetTypeName(((MethodInfo)method).ReturnType, true) : ""),
+			                     + (method is MethodInfo { Name: "op_Implicit" or "op_Explicit" } conversion ? "~" + GetTypeName(conversion.ReturnType, true) : ""),
 			PropertyInfo property => "P:" + name + GetParameterList(property.GetIndexParameters()),
 			FieldInfo => "F:" + name,
 			EventInfo => "E:" + name,

@@ -53,6 +53,8 @@ internal static class EventTriggerCompiler
 				if (delegateInvoker.ReturnType != typeof(void)) code.Emit(OpCodes.Pop);
 			});
 
+		// The handlers' results were dropped, so a delegate with a result returns its type's default.
+		if (delegateInvoker.ReturnType != typeof(void)) code.LoadLocal(code.DeclareLocal(delegateInvoker.ReturnType));
 		code.MethodReturn();
 
 		return instanceBuilder.CreateType()!;

@@ -30,6 +30,7 @@ public abstract class SnapshotSerializerBase<TTarget> : ISnapshotSerializer<TTar
         // A null snapshot yields default and skips creating an instance.
         if (reader.GetCurrentBsonType() == MongoDB.Bson.BsonType.Null)
         {
+            reader.ReadNull();
             target = default;
             return;
         }

@@ -33,12 +33,12 @@ public class SerializerAdapter<TFromTarget, TToTarget>(ISnapshotSerializer<TFrom
 
 		Serializer.LoadSnapshot(ref innerTarget!, reader);
 
-		// The wrapped serializer may replace the instance through ref. A result that is null or
-		// not a TToTarget is rejected.
-		if (innerTarget is not TToTarget newTarget) throw new
+		// The wrapped serializer may replace the instance through ref. A null result stays null; a
+		// result that is not a TToTarget is rejected.
+		if (innerTarget is not null and not TToTarget) throw new
 			Exception("SerializerAdapter cannot be used with serializers which will replace the target instance with a instance of a different type.");
 
-		target = newTarget;
+		target = (TToTarget)innerTarget!;
 	}
 
 	public void SaveSnapshot(in TToTarget target, SnapshotWriter writer)

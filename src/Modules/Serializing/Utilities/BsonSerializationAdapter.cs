@@ -27,7 +27,7 @@ public class BsonSerializerAdapter<TValue> : SerializerBase<TValue>
 
     public override void Serialize(BsonSerializationContext context, BsonSerializationArgs args, TValue value)
     {
-        _serializer.SaveSnapshot(value, (SnapshotWriter)context.Writer);
+        _serializer.SaveSnapshot(value, new SnapshotWriter(context.Writer));
     }
 }
 

@@ -35,6 +35,7 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
             // A stored null leaves the target null, as it does for the mutable containers.
             if (reader.GetCurrentBsonType() == BsonType.Null)
             {
+                reader.ReadNull();
                 target = default!;
                 return;
             }

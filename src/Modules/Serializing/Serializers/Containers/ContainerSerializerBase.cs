@@ -27,6 +27,7 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
             // A stored null leaves the target null rather than an empty container.
             if (reader.GetCurrentBsonType() == BsonType.Null)
             {
+                reader.ReadNull();
                 target = default!;
                 return;
             }

@@ -144,10 +144,12 @@ public class MatrixSerializer<TMatrix, TElement>(
             indices[dimension] = i;
             // dimension == rank - 1, reached at the bottom.
             if (dimension == indices.Length - 1) {
-                // A null cell is skipped and keeps its default value, which mirrors the way null
+                // A null cell is read past and keeps its default value, which mirrors the way null
                 // elements are written.
-                if (reader.ReadBsonType() == MongoDB.Bson.BsonType.Null)
+                if (reader.ReadBsonType() == MongoDB.Bson.BsonType.Null) {
+                    reader.ReadNull();
                     continue;
+                }
                 TElement value = default!;
                 elementSerializer.LoadSnapshot(ref value, reader);
                 array.SetValue(value, indices);

@@ -28,10 +28,15 @@ public class NullableValueSerializer<TElement>(
     }
 
     /// <summary>
-    /// Every load goes through the element serializer, so a stored null is not turned back into an
-    /// empty value here.
+    /// A stored null is turned back into an empty value; anything else goes through the element
+    /// serializer.
     /// </summary>
     public void LoadSnapshot(ref TElement? target, SnapshotReader reader) {
+        if (reader.GetCurrentBsonType() == MongoDB.Bson.BsonType.Null) {
+            reader.ReadNull();
+            target = null;
+            return;
+        }
         elementSerializer.NewInstance(out var value);
         elementSerializer.LoadSnapshot(ref value, reader);
         target = value;

@@ -44,6 +44,7 @@ namespace Veltedor.Modules.Serializing.Serializers.Primitives
             // value.
             if (reader.GetCurrentBsonType() == BsonType.Null)
             {
+                reader.ReadNull();
                 target = default!;
                 return;
             }

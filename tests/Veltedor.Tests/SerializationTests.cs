@@ -1,0 +1,233 @@
+using MongoDB.Bson;
+using MongoDB.Bson.IO;
+using MongoDB.Bson.Serialization;
+using Veltedor.Modules.Serializing;
+using Veltedor.Modules.Serializing.Serializers.BsonValues;
+using Veltedor.Modules.Serializing.Serializers.Containers;
+using Veltedor.Modules.Serializing.Serializers.Primitives;
+using Veltedor.Modules.Serializing.Utilities;
+
+namespace Veltedor.Tests;
+
+/// <summary>
+/// A plain class served by a generated serializer.
+/// </summary>
+public class Shape
+{
+    /// <summary>
+    /// The name of the shape.
+    /// </summary>
+    /// <remarks>Unique within a drawing.</remarks>
+    public string Name = "";
+
+    /// <summary>
+    /// The corners of the shape.
+    /// </summary>
+    public List<int> Corners { get; set; } = [];
+
+    public Dictionary<string, int> Tags { get; set; } = [];
+
+    public DayOfWeek Day;
+
+    public int? Layer;
+
+    /// <summary>
+    /// Only its getter is public, so it is not part of the snapshot.
+    /// </summary>
+    public int Hidden { get; private set; } = 1;
+
+    public void Hide(int value) => Hidden = value;
+}
+
+public class Circle : Shape
+{
+    public double Radius;
+}
+
+public class Drawing
+{
+    public Shape? Main;
+
+    public Shape? Empty;
+}
+
+public class SerializationTests
+{
+    /// <summary>
+    /// Set up the way Workspace sets up its own context.
+    /// </summary>
+    public static SerializationContext NewContext() => new SerializationContext
+    {
+        EnableSerializerDesignation = true,
+        EnableSerializerGeneration = true
+    }.WithPrimitiveSerializers().WithArraySupport().WithEnumSupport().WithContainerSerializers().WithBsonValueSerializers();
+
+    private static BsonDocument Save<T>(SerializationContext context, T value)
+    {
+        var document = new BsonDocument();
+        var writer = new SnapshotWriter(new BsonDocumentWriter(document));
+        writer.WriteStartDocument();
+        context.SaveMember(value, writer, "Value");
+        writer.WriteEndDocument();
+        return document;
+    }
+
+    private static T Load<T>(SerializationContext context, SnapshotReader reader)
+    {
+        T value = default!;
+        reader.ReadStartDocument();
+        context.LoadMember(ref value, reader, "Value");
+        reader.ReadEndDocument();
+        return value;
+    }
+
+    /// <summary>
+    /// Saves the value as the field "Value" of a document and loads it back, both through a
+    /// BsonDocument and through JSON text; what comes back from the text saves as the same document.
+    /// </summary>
+    private static T RoundTrip<T>(T value, out BsonDocument document)
+    {
+        var context = NewContext();
+        document = Save(context, value);
+
+        var text = new StringWriter();
+        var jsonWriter = new SnapshotWriter(new JsonWriter(text));
+        jsonWriter.WriteStartDocument();
+        context.SaveMember(value, jsonWriter, "Value");
+        jsonWriter.WriteEndDocument();
+        jsonWriter.Flush();
+        var fromText = Load<T>(context, SnapshotReaderFactory.Create(new StringReader(text.ToString())));
+        Assert.Equal(document, Save(context, fromText));
+
+        return Load<T>(context, SnapshotReaderFactory.Create(document));
+    }
+
+    private static T RoundTrip<T>(T value) => RoundTrip(value, out _);
+
+    [Fact]
+    public void PrimitivesRoundTrip()
+    {
+        Assert.Equal(-7, RoundTrip(-7));
+        Assert.Equal(long.MaxValue, RoundTrip(long.MaxValue));
+        Assert.Equal((byte)200, RoundTrip((byte)200));
+        Assert.Equal(ushort.MaxValue, RoundTrip(ushort.MaxValue));
+        Assert.Equal(ulong.MaxValue, RoundTrip(ulong.MaxValue));
+        Assert.Equal(1.5f, RoundTrip(1.5f));
+        Assert.Equal(2.25, RoundTrip(2.25));
+        Assert.True(RoundTrip(true));
+        Assert.Equal("text", RoundTrip("text"));
+        Assert.Null(RoundTrip<string?>(null));
+        Assert.Equal(new byte[] { 1, 2, 3 }, RoundTrip(new byte[] { 1, 2, 3 }));
+        var guid = Guid.NewGuid();
+        Assert.Equal(guid, RoundTrip(guid));
+        var time = new DateTime(2026, 12, 14, 10, 30, 15, 250, DateTimeKind.Utc);
+        Assert.Equal(time, RoundTrip(time));
+        Assert.Equal(DayOfWeek.Friday, RoundTrip(DayOfWeek.Friday, out var document));
+        Assert.Equal("Friday", document["Value"].AsString);
+        Assert.Equal(5, RoundTrip<int?>(5));
+        Assert.Null(RoundTrip<int?>(null));
+    }
+
+    [Fact]
+    public void ArraysAndMatricesRoundTrip()
+    {
+        Assert.Equal([3, 1, 2], RoundTrip(new[] { 3, 1, 2 }));
+        Assert.Equal(new[] { 1.5, 2 }, RoundTrip((IReadOnlyList<double>)[1.5, 2]));
+
+        var matrix = new[,] { { 1, 2, 3 }, { 4, 5, 6 } };
+        Assert.Equal(matrix, RoundTrip(matrix, out var document));
+        Assert.Equal(new BsonArray { 2, 3 }, document["Value"]["!Shape"]);
+
+        // A null cell is written as BSON null and loads back as null.
+        var texts = new[,] { { "a", null }, { null, "d" } };
+        Assert.Equal(texts, RoundTrip(texts));
+    }
+
+    [Fact]
+    public void ContainersRoundTrip()
+    {
+        Assert.Equal([4, 5], RoundTrip(new List<int> { 4, 5 }));
+        Assert.Equal(["x", "y"], RoundTrip<IList<string>>(["x", "y"]));
+        Assert.Equal(new HashSet<int> { 1, 2 }, RoundTrip(new HashSet<int> { 1, 2 }));
+        Assert.Equal(new HashSet<string> { "a" }, RoundTrip<IReadOnlySet<string>>(new HashSet<string> { "a" }));
+
+        // String keys become field names; other keys are stored as key and value pairs.
+        var byName = RoundTrip(new Dictionary<string, int> { ["one"] = 1, ["two"] = 2 }, out var named);
+        Assert.Equal(new Dictionary<string, int> { ["one"] = 1, ["two"] = 2 }, byName);
+        Assert.Equal(new BsonDocument { ["one"] = 1, ["two"] = 2 }, named["Value"]);
+        var byNumber = RoundTrip<IReadOnlyDictionary<int, string>>(new Dictionary<int, string> { [1] = "one" }, out var numbered);
+        Assert.Equal(new Dictionary<int, string> { [1] = "one" }, byNumber);
+        Assert.Equal(new BsonArray { new BsonDocument { ["!Key"] = 1, ["!Value"] = "one" } }, numbered["Value"]);
+        Assert.Equal(new KeyValuePair<string, int>("key", 3), RoundTrip(new KeyValuePair<string, int>("key", 3)));
+        Assert.Null(RoundTrip<List<int>?>(null));
+    }
+
+    [Fact]
+    public void TypesObjectsAndBsonValuesRoundTrip()
+    {
+        Assert.Equal(typeof(Uri), RoundTrip(typeof(Uri)));
+        Assert.Equal(typeof(Circle), RoundTrip(typeof(Circle)));
+        Assert.Equal(12, RoundTrip<object>(12));
+        Assert.Equal("text", RoundTrip<object>("text"));
+
+        var value = new BsonDocument { ["A"] = 1, ["B"] = new BsonArray { "x", BsonNull.Value } };
+        Assert.Equal(value, RoundTrip(value));
+        Assert.Equal(new BsonInt64(5), RoundTrip<BsonValue>(new BsonInt64(5)));
+        Assert.Equal(BsonNull.Value, RoundTrip<BsonValue>(BsonNull.Value));
+    }
+
+    [Fact]
+    public void GeneratedSerializerRoundTripsAPlainClass()
+    {
+        var shape = new Shape { Name = "outer", Corners = [1, 2], Tags = { ["red"] = 1 }, Day = DayOfWeek.Monday, Layer = 3 };
+        shape.Hide(9);
+
+        var loaded = RoundTrip(shape, out var document);
+
+        Assert.Equal(("outer", "1,2", 1, DayOfWeek.Monday, 3), (loaded.Name, string.Join(",", loaded.Corners), loaded.Tags["red"], loaded.Day, loaded.Layer));
+        Assert.Equal(1, loaded.Hidden);
+        Assert.False(document["Value"].AsBsonDocument.Contains(nameof(Shape.Hidden)));
+
+        // A subclass value keeps its type through the type header.
+        var drawing = RoundTrip(new Drawing { Main = new Circle { Name = "inner", Radius = 0.5 } }, out document);
+        var circle = Assert.IsType<Circle>(drawing.Main);
+        Assert.Equal(("inner", 0.5), (circle.Name, circle.Radius));
+        Assert.Null(drawing.Empty);
+        Assert.Equal(typeof(Circle).AssemblyQualifiedName, document["Value"]["Main"]["!Type"].AsString);
+    }
+
+    [Fact]
+    public void AdapterServesTheDriver()
+    {
+        var registry = new BsonSerializerRegistry();
+        registry.RegisterSerializationProvider(new BsonSerializationAdapter(NewContext()));
+        var serializer = registry.GetSerializer<Shape>();
+
+        var bytes = new Shape { Name = "driven", Corners = [7] }.ToBson(serializer: serializer);
+        var loaded = serializer.Deserialize(BsonDeserializationContext.CreateRoot(new BsonBinaryReader(new MemoryStream(bytes))));
+
+        Assert.Equal(("driven", 7), (loaded.Name, Assert.Single(loaded.Corners)));
+        Assert.Equal("driven", BsonSerializer.Deserialize<BsonDocument>(bytes)["Name"].AsString);
+    }
+
+    [Fact]
+    public void LayoutVerifierChecksFieldsAndLeavesTheReaderInPlace()
+    {
+        var document = new BsonDocument { ["A"] = 1, ["B"] = 1.01, ["C"] = "Hello?" };
+        bool Matches(Dictionary<string, Predicate<IBsonReader>> layout, BsonValue value)
+        {
+            var reader = SnapshotReaderFactory.Create(new BsonDocument("Value", value));
+            reader.ReadStartDocument();
+            reader.Locate("Value");
+            var result = new SnapshotLayoutVerifier(layout).IsMatch(reader);
+            // The reader is back on the value, which still loads.
+            Assert.Equal(value, BsonSerializer.Deserialize<BsonDocument>(new BsonDocument("Value", value).ToBson())["Value"]);
+            return result;
+        }
+
+        Assert.True(Matches(new() { ["C"] = reader => reader.ReadString() == "Hello?", ["A"] = reader => reader.ReadInt32() == 1 }, document));
+        Assert.False(Matches(new() { ["A"] = reader => reader.ReadInt32() == 2 }, document));
+        Assert.False(Matches(new() { ["D"] = _ => true }, document));
+        Assert.False(Matches(new() { ["A"] = _ => true }, 5));
+    }
+}
