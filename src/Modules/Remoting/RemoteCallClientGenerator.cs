@@ -1,14 +1,16 @@
 using System.Collections.Immutable;
 using System.Reflection;
 using System.Reflection.Emit;
+using MongoDB.Bson;
 using Veltedor.Modules.Serializing;
+using Veltedor.Modules.Serializing.Utilities;
 using Veltedor.Modules.Utilities.EmitExtensions;
 
 namespace Veltedor.Modules.Remoting;
 
 /// <summary>
-/// Builds, once per target type, a runtime type that implements IRemoteCallClient and overrides the
-/// target's public virtual instance methods.
+/// Builds, once per target type, a runtime type that derives from the target type, implements
+/// IRemoteCallClient and overrides the target's public virtual instance methods with remote calls.
 /// </summary>
 public static class RemoteCallClientGenerator
 {
@@ -31,7 +33,8 @@ public static class RemoteCallClientGenerator
             TypeAttributes.Public |
             TypeAttributes.AutoClass |
             TypeAttributes.AnsiClass |
-            TypeAttributes.BeforeFieldInit
+            TypeAttributes.BeforeFieldInit,
+            targetType
         );
         targetTypeBuilder.AddInterfaceImplementation(typeof(IRemoteCallClient));
 
@@ -40,11 +43,11 @@ public static class RemoteCallClientGenerator
         GeneratePropertyTarget(context);
         GeneratePropertyContext(context);
 
-        // Only virtual methods can be overridden through DefineMethodOverride; non-virtual public
-        // methods are left as they are on the generated type.
+        // Only virtual methods that are not sealed can be overridden through DefineMethodOverride;
+        // other public methods are left as they are on the generated type.
         foreach (var method in targetType.GetMethods(BindingFlags.Public | BindingFlags.Instance))
         {
-            if (!method.IsVirtual) continue;
+            if (!method.IsVirtual || method.IsFinal) continue;
             GenerateRedirectorMethod(context, method);
         }
 
@@ -69,9 +72,11 @@ public static class RemoteCallClientGenerator
             )
             .GetILGenerator();
 
-        // The base object constructor runs before any field store, as verifiable IL requires.
+        // The target type's parameterless constructor runs before any field store, as verifiable IL
+        // requires.
         code.LoadArgument0();
-        code.Call(typeof(object).GetConstructor(Type.EmptyTypes)!);
+        code.Call(context.TargetType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
+                  ?? throw new ArgumentException($"Type \"{context.TargetType}\" has no parameterless constructor for a remote client."));
 
         code.LoadArgument0();
         code.LoadArgument1();
@@ -90,54 +95,69 @@ public static class RemoteCallClientGenerator
         // The override keeps the target's exact return and parameter types, which
         // DefineMethodOverride needs to accept it as an implementation.
         var methodBuilder = typeBuilder.DefineMethod(
-            $"Redirector_{targetMethod.Name}", MethodAttributes.Public,
+            $"Redirector_{targetMethod.Name}", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig,
             targetMethod.ReturnType,
             targetMethod.GetParameters().Select(parameter => parameter.ParameterType).ToArray()
         );
         var code = methodBuilder.GetILGenerator();
 
-        // The target is pushed first so it sits beneath the decoded arguments when the virtual
-        // call is made.
-        context.EmitLoadTarget(code);
+        // The call document is written by the context, which leaves the writer inside the
+        // Arguments array: call = new BsonDocument(); writer = Context.BeginCall(call, Target, token).
+        var call = code.DeclareLocal(typeof(BsonDocument));
+        var writer = code.DeclareLocal(typeof(SnapshotWriter));
+        code.NewObject(typeof(BsonDocument).GetConstructor(Type.EmptyTypes)!);
+        code.StoreLocal(call);
 
-        // Each parameter is decoded through its serializer field into a fresh local, which is then
-        // pushed as the call argument; argument 1 is passed as the snapshot source on every
-        // iteration.
-        foreach (var parameter in targetMethod.GetParameters())
+        code.LoadArgument0();
+        code.LoadField(context.FieldContext);
+        code.LoadLocal(call);
+        code.LoadArgument0();
+        code.LoadField(context.FieldTarget);
+        // The metadata token is the method id that the generated server switches on.
+        code.LoadLiteral(targetMethod.MetadataToken);
+        code.CallVirtual(typeof(RemoteCallClientContext).GetMethod(nameof(RemoteCallClientContext.BeginCall))!);
+        code.StoreLocal(writer);
+
+        // Each argument is written in declaration order through its serializer field; argument 0 is
+        // the client itself, so the parameters start at index 1.
+        var parameters = targetMethod.GetParameters();
+        for (var index = 0; index < parameters.Length; index++)
         {
             code.LoadArgument0();
-            code.LoadField(context.GetSerializerField(parameter.ParameterType));
-
-            // A local is declared for every parameter, even when two parameters share a type,
-            // because each value must stay separate until the call.
-            var local = code.DeclareLocal(parameter.ParameterType);
-            code.LoadLocalAddress(local);
-            code.LoadArgument1();
-            code.Call(typeof(SnapshotSerializerExtensions).GetMethod("LoadSnapshot")!
-                .MakeGenericMethod(parameter.ParameterType)
+            code.LoadField(context.GetSerializerField(parameters[index].ParameterType));
+            code.Emit(OpCodes.Ldarga, (short)(index + 1));
+            code.LoadLocal(writer);
+            code.CallVirtual(typeof(ISnapshotSerializer<>)
+                .MakeGenericType(parameters[index].ParameterType)
+                .GetMethod("SaveSnapshot")!
             );
-
-            code.LoadLocal(local);
         }
 
-        code.CallVirtual(targetMethod);
-        // For a void method nothing is left on the stack, so the method returns without saving
-        // anything.
-        if (targetMethod.ReturnType != typeof(void))
+        // EndCall sends the call and returns a reader on the Result of the reply.
+        code.LoadArgument0();
+        code.LoadField(context.FieldContext);
+        code.LoadLocal(call);
+        code.LoadLocal(writer);
+        code.CallVirtual(typeof(RemoteCallClientContext).GetMethod(nameof(RemoteCallClientContext.EndCall))!);
+
+        // For a void method the reply has no result to read, so the reader is dropped.
+        if (targetMethod.ReturnType == typeof(void))
+            code.Emit(OpCodes.Pop);
+        else
         {
-            var local = code.DeclareLocal(targetMethod.ReturnType);
-            code.StoreLocal(local);
+            var reader = code.DeclareLocal(typeof(SnapshotReader));
+            var result = code.DeclareLocal(targetMethod.ReturnType);
+            code.StoreLocal(reader);
 
             code.LoadArgument0();
             code.LoadField(context.GetSerializerField(targetMethod.ReturnType));
-            code.LoadLocalAddress(local);
-            // Argument 2 is passed as the snapshot destination for SaveSnapshot.
-            code.LoadArgument2();
-
-            code.CallVirtual(typeof(ISnapshotSerializer<>)
-                .MakeGenericType(targetMethod.ReturnType)
-                .GetMethod("SaveSnapshot")!
+            code.LoadLocalAddress(result);
+            code.LoadLocal(reader);
+            code.Call(typeof(SnapshotSerializerExtensions).GetMethod("LoadSnapshot")!
+                .MakeGenericMethod(targetMethod.ReturnType)
             );
+
+            code.LoadLocal(result);
         }
 
         code.MethodReturn();

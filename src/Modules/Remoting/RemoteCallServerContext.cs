@@ -26,8 +26,8 @@ public class RemoteCallServerContext
 
         var type = RemoteCallServerGenerator.GetServerType(target.GetType());
         // The indexer store lets a concurrent lookup for the same id overwrite an earlier wrapper,
-        // so the last write wins.
-        _servers[id] = result = (IRemoteCallServer)Injections.NewObject(type);
+        // so the last write wins. The wrapper's constructor takes the target it calls.
+        _servers[id] = result = (IRemoteCallServer)Injections.NewObject(type, target);
         
         return result;
     }
@@ -50,6 +50,8 @@ public class RemoteCallServerContext
 
         inbound.Locate("Arguments");
         inbound.ReadStartArray();
+        // The reply document is opened here and closed below, around what the server writes.
+        outbound.WriteStartDocument();
         var result = target.HandleRemoteCall(methodId, inbound, outbound);
         inbound.ReadEndArray();
 
@@ -75,7 +77,7 @@ public class RemoteCallServerContext
     public void AddObject(Guid id, object target)
     {
         var type = RemoteCallServerGenerator.GetServerType(target.GetType());
-        _servers[id] = (IRemoteCallServer)Injections.NewObject(type);
+        _servers[id] = (IRemoteCallServer)Injections.NewObject(type, target);
     }
     public bool RemoveObject(Guid id) => _servers.TryRemove(id, out _);
 }
