@@ -20,8 +20,9 @@ public abstract class Service : Entity, IService
         {
             // Setting the same value does nothing, so start and stop hooks never repeat.
             if (_enable == value) return;
-            // While the workspace is stopped only the flag changes; Startup later honours it.
-            if (Workspace.IsRunning)
+            // While the workspace is stopped, or before the service is bound to one as while it is
+            // loaded from a snapshot, only the flag changes; Startup later honours it.
+            if (Workspace?.IsRunning == true)
             {
                 if (value) OnStart(SingleOperationContext.Value);
                 else OnStop(SingleOperationContext.Value);

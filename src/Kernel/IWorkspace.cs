@@ -78,5 +78,21 @@ public interface IWorkspace : IInjectionProvider
     [EditorBrowsable(EditorBrowsableState.Advanced)]
     bool UninstallService(Type type);
 
+    /// <summary>
+    /// Installs a new <see cref="WorkspaceService"/> instance, started at once when the workspace is running.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="WorkspaceService"/> to install.</param>
+    /// <returns>The created <see cref="WorkspaceService"/> instance.</returns>
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    WorkspaceService InstallWorkspaceService([DynamicallyInstantiated] Type type);
+
+    /// <summary>
+    /// Uninstalls an existing <see cref="WorkspaceService"/> instance, shut down first when the workspace is running.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="WorkspaceService"/> to uninstall.</param>
+    /// <returns><see langword="true"/> when the <see cref="WorkspaceService"/> has been uninstalled; <see langword="false"/> when the <see cref="WorkspaceService"/> is not found.</returns>
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    bool UninstallWorkspaceService(Type type);
+
     #endregion
 }

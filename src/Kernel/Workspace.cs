@@ -74,6 +74,8 @@ public class Workspace : IWorkspace
     {
         // A second Startup while running returns without reloading or restarting anything.
         if (_lifecycle != null) return;
+        // Workspace services start before any object, one at a time.
+        foreach (var (_, service) in _facilities) await ObjectUtility.InvokeStartup(service);
         // Snapshots are loaded before any OnStart so started objects see their restored state.
         await LoadWorkspaceObjects();
         var batchOperationContext = new BatchOperationContext();
@@ -114,6 +116,8 @@ public class Workspace : IWorkspace
         // Snapshots are saved after every object has stopped, so state changed in OnStop is
         // persisted.
         await SaveWorkspaceObjects();
+        // Workspace services stop last, so objects can still use them while stopping and saving.
+        foreach (var (_, service) in _facilities) await ObjectUtility.InvokeShutdown(service);
         // Completing the lifecycle task releases anyone awaiting Lifecycle; it is then cleared so
         // a later Startup can run again.
         _lifecycle.SetResult();
@@ -293,6 +297,37 @@ public class Workspace : IWorkspace
     }
 
     /// <summary>
+    /// Installs a new <see cref="WorkspaceService"/> instance.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="WorkspaceService"/> to install.</param>
+    /// <returns>The created <see cref="WorkspaceService"/> instance.</returns>
+    /// <exception cref="ArgumentException">When the specified <see cref="Type"/> is not a <see cref="WorkspaceService"/> derivative.</exception>
+    public WorkspaceService InstallWorkspaceService(Type type)
+    {
+        if (!type.IsAssignableTo(typeof(WorkspaceService)))
+            throw new ArgumentException($"Type '{type}' to install is not a workspace service type.", nameof(type));
+        // Workspace services are not workspace objects: they are built and injected by this
+        // workspace, and installing a type again replaces the registry entry.
+        var instance = (WorkspaceService)this.NewObject(type);
+        _facilities[type] = instance;
+        // As with objects, a service installed while running is started without being awaited.
+        if (IsRunning) ObjectUtility.InvokeStartup(instance);
+        return instance;
+    }
+
+    /// <summary>
+    /// Uninstalls an existing <see cref="WorkspaceService"/> instance.
+    /// </summary>
+    /// <param name="type">The type of the <see cref="WorkspaceService"/> to uninstall.</param>
+    /// <returns><see langword="true"/> when the <see cref="WorkspaceService"/> has been uninstalled; <see langword="false"/> when the <see cref="WorkspaceService"/> is not found.</returns>
+    public bool UninstallWorkspaceService(Type type)
+    {
+        if (!_facilities.TryRemove(type, out var instance)) return false;
+        if (IsRunning) ObjectUtility.InvokeShutdown(instance);
+        return true;
+    }
+
+    /// <summary>
     /// These accessors reach protected and init-only members of WorkspaceObject by name; renaming
     /// those members breaks binding at runtime.
     /// </summary>
@@ -333,6 +368,18 @@ public class Workspace : IWorkspace
         /// </summary>
         [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "set_Workspace")]
         public static extern void BindWorkspace(WorkspaceObject target, IWorkspace? workspace);
+
+        /// <summary>
+        /// Unsafely invokes the protected <see cref="WorkspaceService"/> Startup method on the specified service.
+        /// </summary>
+        [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "Startup")]
+        public static extern Task InvokeStartup(WorkspaceService target);
+
+        /// <summary>
+        /// Unsafely invokes the protected <see cref="WorkspaceService"/> Shutdown method on the specified service.
+        /// </summary>
+        [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "Shutdown")]
+        public static extern Task InvokeShutdown(WorkspaceService target);
     }
 
     /// <summary>

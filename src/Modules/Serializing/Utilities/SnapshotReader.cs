@@ -340,14 +340,15 @@ public class SnapshotReader : IDisposable, IBsonReader
 	 [MethodImpl(MethodImplOptions.AggressiveInlining), DebuggerStepThrough, StackTraceHidden] public void                  Close() => Source.Close();
 	 [MethodImpl(MethodImplOptions.AggressiveInlining), DebuggerStepThrough, StackTraceHidden] public BsonReaderBookmark GetBookmark() => Source.GetBookmark();
 	 /// <summary>
-	 /// In the Type state this reads the next type marker and so advances the reader.
+	 /// In the Type state, and in the Initial state before a top-level value, this reads the next
+	 /// type marker and so advances the reader.
 	 /// </summary>
 	 [MethodImpl(MethodImplOptions.AggressiveInlining), DebuggerStepThrough, StackTraceHidden] public BsonType GetCurrentBsonType()
 	{
 		return State switch
 		{
 			BsonReaderState.Value => Source.GetCurrentBsonType(),
-			BsonReaderState.Type  => Source.ReadBsonType(),
+			BsonReaderState.Type or BsonReaderState.Initial => Source.ReadBsonType(),
 			_                     => CurrentBsonType,
 		};
 	}

@@ -58,10 +58,11 @@ public class GuidBinarySerializer : PrimitiveSerializerBase<Guid> {
         in Guid target,
         SnapshotWriter writer
     ) {
+        // Built from the Guid so the value carries its Standard representation, which the driver
+        // checks when it writes the value to the server.
         writer.WriteBinaryData(new BsonBinaryData(
-            GuidConverter.ToBytes(target,
-                GuidRepresentation.Standard),
-            BsonBinarySubType.UuidStandard
+            target,
+            GuidRepresentation.Standard
         ));
     }
 }

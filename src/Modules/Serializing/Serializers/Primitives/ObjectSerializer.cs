@@ -64,11 +64,9 @@ public class ObjectSerializer(
         var type = target.GetType();
 
         writer.WriteName("!Type");
-        // FullName is written, not the assembly-qualified name, even though the schema describes
-        // the latter; resolving the type depends on the type serializer.
-        writer.WriteString(
-            type.FullName ?? throw new Exception("Type name is null.")
-        );
+        // Written by the same type serializer that loads it, so types of other assemblies are
+        // stored with their assembly-qualified name.
+        typeSerializer.SaveSnapshot(type, writer);
 
         writer.WriteName("!Value");
         var serializer =
