@@ -33,6 +33,9 @@ public class LoggingTests
             logger.LogWarning("inside {Count}", 3);
         logger.LogDetails(LogLevel.Information, "details", details => details.Size = 5);
         logger.LogException(new InvalidOperationException("broken"), "failed");
+        // Critical entries skip the queue and reach the handlers before the call returns.
+        logger.LogCritical("urgent");
+        Assert.Contains("urgent", handler.Messages);
         await workspace.Shutdown();
 
         var author = $"|{entity.Identifier}|Tester|";
@@ -40,7 +43,7 @@ public class LoggingTests
             $"Warning{author}Outer>Inner|inside 3||",
             $"Information{author}|details|Size=5|",
             $"Error{author}|failed||broken"
-        ], handler.Lines);
+        ], handler.Lines.Where(line => !line.Contains("urgent")));
     }
 
     [Fact]

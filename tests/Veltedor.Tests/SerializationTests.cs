@@ -197,6 +197,19 @@ public class SerializationTests
     }
 
     [Fact]
+    public void GeneratedSerializerLocatesFieldsInAnyOrderAndChecksTypeHeaders()
+    {
+        var context = NewContext();
+        // Fields are found whatever their order; a missing field keeps the value it had.
+        var shape = Load<Shape>(context, SnapshotReaderFactory.Create(BsonDocument.Parse("{ Value: { Layer: 4, Extra: 1, Name: 'moved' } }")));
+        Assert.Equal(("moved", 4, 1), (shape.Name, shape.Layer, shape.Hidden));
+
+        // A type header naming a type outside the member's hierarchy is refused.
+        var header = new BsonDocument { ["!Type"] = typeof(Uri).AssemblyQualifiedName, ["!Value"] = new BsonDocument() };
+        Assert.Throws<FormatException>(() => Load<Shape>(context, SnapshotReaderFactory.Create(new BsonDocument("Value", header))));
+    }
+
+    [Fact]
     public void AdapterServesTheDriver()
     {
         var registry = new BsonSerializerRegistry();

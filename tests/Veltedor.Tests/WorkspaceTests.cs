@@ -110,6 +110,9 @@ public class WorkspaceTests
         garage.Enable = false;
         Assert.Equal((1, 1), (garage.Starts, garage.Stops));
 
+        Assert.Throws<ArgumentException>(() => workspace.InstallService(typeof(Car)));
+        Assert.Throws<ArgumentException>(() => workspace.CreateObject(typeof(Garage[])));
+
         Assert.True(workspace.UninstallService<Garage>());
         Assert.False(workspace.UninstallService<Garage>());
         Assert.Null(workspace.GetService<Garage>());
