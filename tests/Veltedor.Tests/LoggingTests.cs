@@ -35,7 +35,7 @@ public class LoggingTests
         logger.LogException(new InvalidOperationException("broken"), "failed");
         // Critical entries skip the queue and reach the handlers before the call returns.
         logger.LogCritical("urgent");
-        Assert.Contains("urgent", handler.Messages);
+        lock (handler.Messages) Assert.Contains("urgent", handler.Messages);
         await workspace.Shutdown();
 
         var author = $"|{entity.Identifier}|Tester|";
