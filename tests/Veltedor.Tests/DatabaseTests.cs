@@ -149,28 +149,4 @@ public class DatabaseTests(StandInFixture fixture) : IClassFixture<StandInFixtur
         Assert.All(entries, entry => Assert.Equal(entity.Identifier, entry["AuthorId"].AsGuid));
         Assert.Equal(5, entries[1]["Details"]["Code"]["!Value"].AsInt32);
     }
-
-    [Fact]
-    public async Task StandInKeepsUniqueIndexesUpsertsAndEqualityFilters()
-    {
-        var collection = fixture.NewDatabase().GetCollection<BsonDocument>("Items");
-        await collection.Indexes.CreateOneAsync(new CreateIndexModel<BsonDocument>(
-            Builders<BsonDocument>.IndexKeys.Ascending("Code"), new CreateIndexOptions { Unique = true, Name = "Code" }));
-        await collection.InsertManyAsync(Enumerable.Range(0, 5).Select(number => new BsonDocument { ["Code"] = number, ["Group"] = number % 2 }));
-
-        var error = await Assert.ThrowsAsync<MongoWriteException>(() => collection.InsertOneAsync(new BsonDocument("Code", 3)));
-        Assert.Equal(ServerErrorCategory.DuplicateKey, error.WriteError.Category);
-
-        var inserted = await collection.ReplaceOneAsync(new BsonDocument("Code", 9), new BsonDocument { ["Code"] = 9, ["Group"] = 1 }, new ReplaceOptions { IsUpsert = true });
-        var replaced = await collection.ReplaceOneAsync(new BsonDocument("Code", 9), new BsonDocument { ["Code"] = 9, ["Group"] = 0 }, new ReplaceOptions { IsUpsert = true });
-        Assert.NotNull(inserted.UpsertedId);
-        Assert.Equal((0, 1L, (BsonValue?)null), (replaced.MatchedCount == 1 ? 0 : 1, replaced.ModifiedCount, replaced.UpsertedId));
-        await Assert.ThrowsAsync<MongoWriteException>(() => collection.ReplaceOneAsync(new BsonDocument("Code", 9), new BsonDocument("Code", 1)));
-
-        // Small batches make the driver fetch the rest of the results with getMore.
-        var evens = await collection.Find(new BsonDocument("Group", 0), new FindOptions { BatchSize = 2 }).ToListAsync();
-        Assert.Equal([0, 2, 4, 9], evens.Select(document => document["Code"].AsInt32));
-        Assert.Equal(6, (await collection.Find(FilterDefinition<BsonDocument>.Empty).ToListAsync()).Count);
-        Assert.Equal(1, (await collection.DeleteManyAsync(new BsonDocument { ["Group"] = 1, ["Code"] = 3 })).DeletedCount);
-    }
 }

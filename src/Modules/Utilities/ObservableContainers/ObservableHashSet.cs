@@ -81,22 +81,24 @@ public class ObservablePriorityQueue<TElement, TPriority>: INotifyCollectionChan
 
     public TElement EnqueueDequeue(TElement element, TPriority priority)
     {
-        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, element));
         var removed = _queue.EnqueueDequeue(element, priority);
+        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, element));
         CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Remove, removed));
         return removed;
     }
 
     public void EnqueueRange(IEnumerable<(TElement Element, TPriority Priority)> items)
     {
-        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, items));
-        _queue.EnqueueRange(items);
+        var list = items.ToList();
+        _queue.EnqueueRange(list);
+        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, list.Select(item => item.Element).ToList()));
     }
 
     public void EnqueueRange(IEnumerable<TElement> elements, TPriority priority)
     {
-        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, elements));
-        _queue.EnqueueRange(elements, priority);
+        var list = elements.ToList();
+        _queue.EnqueueRange(list, priority);
+        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Add, list));
     }
 
     public bool Remove(
@@ -105,14 +107,16 @@ public class ObservablePriorityQueue<TElement, TPriority>: INotifyCollectionChan
         [MaybeNullWhen(false)] out TPriority priority,
         IEqualityComparer<TElement>? equalityComparer = null)
     {
-        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Remove, element));
-        return _queue.Remove(element, out removedElement, out priority, equalityComparer);
+        if (!_queue.Remove(element, out removedElement, out priority, equalityComparer)) return false;
+        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Remove, removedElement));
+        return true;
     }
 
     public void Clear()
     {
-        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Remove, _queue.UnorderedItems));
+        var removed = _queue.UnorderedItems.Select(item => item.Element).ToList();
         _queue.Clear();
+        CollectionChanged?.Invoke(this, new(NotifyCollectionChangedAction.Remove, removed));
     }
  
     public int EnsureCapacity(int capacity) => _queue.EnsureCapacity(capacity);

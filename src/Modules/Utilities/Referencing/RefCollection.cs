@@ -184,7 +184,7 @@ public class RefCollection<TValue> : IRefCollection<TValue>, IReadOnlyRefCollect
         }
 
         if (slot is not null)
-            _slots.AddAfter(slot, new LinkedListNode<int>(index));
+            _slots.AddBefore(slot, new LinkedListNode<int>(index));
         else
             _slots.AddLast(new LinkedListNode<int>(index));
 
