@@ -28,7 +28,7 @@ public class Calculator
 
 public class Stranger
 {
-    public virtual int Unknown() => 0;
+    public virtual int Unknown(int value) => value;
 }
 
 public class RemotingTests
@@ -95,7 +95,7 @@ public class RemotingTests
         var error = Assert.Throws<Exception>(() => NewClient<Calculator>(missing).Add(1, 1));
         Assert.Equal($"Cannot find remote server with ID '{missing}'.", error.Message);
 
-        error = Assert.Throws<Exception>(() => NewClient<Stranger>(id).Unknown());
+        error = Assert.Throws<Exception>(() => NewClient<Stranger>(id).Unknown(1));
         Assert.Contains("Cannot find the designated method.", error.Message);
     }
 }

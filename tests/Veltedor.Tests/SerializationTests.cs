@@ -4,6 +4,7 @@ using MongoDB.Bson.Serialization;
 using Veltedor.Modules.Serializing;
 using Veltedor.Modules.Serializing.Serializers.BsonValues;
 using Veltedor.Modules.Serializing.Serializers.Containers;
+using Veltedor.Modules.Serializing.Serializers.Containers.SharedImplementation;
 using Veltedor.Modules.Serializing.Serializers.Primitives;
 using Veltedor.Modules.Serializing.Utilities;
 
@@ -158,6 +159,8 @@ public class SerializationTests
         var byNumber = RoundTrip<IReadOnlyDictionary<int, string>>(new Dictionary<int, string> { [1] = "one" }, out var numbered);
         Assert.Equal(new Dictionary<int, string> { [1] = "one" }, byNumber);
         Assert.Equal(new BsonArray { new BsonDocument { ["!Key"] = 1, ["!Value"] = "one" } }, numbered["Value"]);
+        Assert.Equal(new Dictionary<int, string> { [2] = "two" }, RoundTrip(new Dictionary<int, string> { [2] = "two" }));
+        Assert.Null(RoundTrip<Dictionary<int, string>?>(null));
         Assert.Equal(new KeyValuePair<string, int>("key", 3), RoundTrip(new KeyValuePair<string, int>("key", 3)));
         Assert.Null(RoundTrip<List<int>?>(null));
     }
@@ -167,6 +170,10 @@ public class SerializationTests
     {
         Assert.Equal(typeof(Uri), RoundTrip(typeof(Uri)));
         Assert.Equal(typeof(Circle), RoundTrip(typeof(Circle)));
+        // Commas inside a generic type's brackets are part of its name.
+        Assert.Equal(typeof(Dictionary<string, Circle>), RoundTrip(typeof(Dictionary<string, Circle>)));
+        Assert.Equal(typeof(ListLoader<Circle>), RoundTrip(typeof(ListLoader<Circle>)));
+        Assert.Equal([1], Assert.IsType<List<int>>(RoundTrip<object>(new List<int> { 1 })));
         Assert.Equal(12, RoundTrip<object>(12));
         Assert.Equal("text", RoundTrip<object>("text"));
 
@@ -229,12 +236,15 @@ public class SerializationTests
         var document = new BsonDocument { ["A"] = 1, ["B"] = 1.01, ["C"] = "Hello?" };
         bool Matches(Dictionary<string, Predicate<IBsonReader>> layout, BsonValue value)
         {
-            var reader = SnapshotReaderFactory.Create(new BsonDocument("Value", value));
+            var reader = SnapshotReaderFactory.Create(new BsonDocument { ["Value"] = value, ["After"] = 2 });
             reader.ReadStartDocument();
             reader.Locate("Value");
             var result = new SnapshotLayoutVerifier(layout).IsMatch(reader);
-            // The reader is back on the value, which still loads.
-            Assert.Equal(value, BsonSerializer.Deserialize<BsonDocument>(new BsonDocument("Value", value).ToBson())["Value"]);
+            // The reader is back on the value, which still loads, and the rest of the document reads on.
+            Assert.Equal(value, MongoDB.Bson.Serialization.Serializers.BsonValueSerializer.Instance.Deserialize(BsonDeserializationContext.CreateRoot(reader)));
+            reader.Locate("After");
+            Assert.Equal(2, reader.ReadInt32());
+            reader.ReadEndDocument();
             return result;
         }
 

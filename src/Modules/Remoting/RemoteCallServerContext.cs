@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using MongoDB.Bson;
 using Veltedor.Modules.Injecting;
 using Veltedor.Modules.Serializing;
 using Veltedor.Modules.Serializing.Utilities;
@@ -53,6 +54,8 @@ public class RemoteCallServerContext
         // The reply document is opened here and closed below, around what the server writes.
         outbound.WriteStartDocument();
         var result = target.HandleRemoteCall(methodId, inbound, outbound);
+        // Arguments left unread, such as those of a method that was not found, are skipped.
+        while (inbound.ReadBsonType() != BsonType.EndOfDocument) inbound.SkipValue();
         inbound.ReadEndArray();
 
         inbound.ReadEndDocument();

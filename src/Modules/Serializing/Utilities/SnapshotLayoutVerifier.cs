@@ -38,8 +38,10 @@ public class SnapshotLayoutVerifier(IReadOnlyDictionary<string, Predicate<IBsonR
             break;
         }
 
-        // Restoring the bookmark leaves the reader where the caller had it, whether the match
-        // succeeded or failed.
+        // Leaving the document drops the reader's search state for it, and restoring the bookmark
+        // then leaves the reader where the caller had it, whether the match succeeded or failed.
+        if (reader.State != BsonReaderState.EndOfDocument) reader.SkipToEndOfDocument();
+        reader.ReadEndDocument();
         reader.ReturnToBookmark(bookmark);
         return result;
     }

@@ -48,6 +48,8 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
             // Reaching the end of the enclosing document means there is no value for the
             // dictionary.
             if (reader.GetCurrentBsonType() == BsonType.EndOfDocument) target = null!;
+            // A missing dictionary is created, so the loader always has one to fill.
+            if (target == null && reader.GetCurrentBsonType() != BsonType.Null) NewInstance(out target);
 
             DictionaryLoader<TKey, TValue>.Load(target, reader, keySerializer, valueSerializer);
         }

@@ -18,9 +18,12 @@ namespace Veltedor.Modules.Serializing.Serializers.Primitives
 
         protected override void OnLoadSnapshot(ref Type target, SnapshotReader reader)
         {
-            // Splitting on commas, tokens[0] is the type name and tokens[1] the assembly name; any
-            // later tokens are ignored by the loader.
-            string[] tokens = reader.ReadString().Split(",");
+            // Splitting at the first comma after the type's last bracket, so generic arguments stay
+            // whole, tokens[0] is the type name and tokens[1] the assembly name; any later tokens are
+            // ignored by the loader.
+            string name = reader.ReadString();
+            int split = name.IndexOf(',', name.LastIndexOf(']') + 1);
+            string[] tokens = split < 0 ? [name] : [name[..split], .. name[(split + 1)..].Split(",")];
 
             switch (tokens.Length)
             {
