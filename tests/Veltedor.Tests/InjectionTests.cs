@@ -49,6 +49,13 @@ public class InjectionTests
         // A child scope sees its parent's scoped values; another scope builds its own.
         Assert.Same(scoped, inner.GetInjection(typeof(Counter)));
         Assert.NotSame(scoped, container.NewScope().GetInjection(typeof(Counter)));
+
+        // What a scope asks for is built, called and followed through that scope.
+        container.AddInjection(typeof(Client), typeof(Client), InjectionLifespan.Scoped, "scoped");
+        container.AddTransient<Counter>((provider, _) => provider.GetInjection<Counter>()!, key: "made");
+        container.AddRedirection<object, Counter>();
+        var client = (Client)scope.GetInjection(typeof(Client), "scoped")!;
+        Assert.Equal([scoped, scoped, scoped, scoped], new[] { client.Counter, client.Required, scope.GetInjection(typeof(Counter), "made"), scope.GetInjection(typeof(object)) });
     }
 
     [Fact]
@@ -57,7 +64,7 @@ public class InjectionTests
         var container = new InjectionContainer();
         container.AddConstant("text", key: "label");
         container.AddRedirection<object, string>(toKey: "label");
-        container.FallbackProviders.Add(IInjectionProvider.FromDelegate((type, _, _) => type == typeof(int) ? 42 : null));
+        container.FallbackProviders.Add(IInjectionProvider.FromDelegate((type, key, _) => type == typeof(int) && key is null ? 42 : null));
 
         Assert.Equal("text", container.GetInjection(typeof(string), "label"));
         Assert.Equal("text", container.GetInjection(typeof(object)));

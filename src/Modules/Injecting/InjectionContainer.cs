@@ -17,7 +17,7 @@ public class InjectionContainer : IInjectionContainer, IInjectionProvider
     /// </summary>
     public ISet<IInjectionProvider> FallbackProviders { get; } = new HashSet<IInjectionProvider>();
     public object? GetInjection(Type type, object? key = null, InjectionRequester requester = default)
-        => TryGetInjection(type, key ?? NullKey.Value, requester, out _, out var value) ? value : null;
+        => TryGetInjection(this, type, key ?? NullKey.Value, requester, out _, out var value) ? value : null;
 
     public IInjectionProvider NewScope()
         => new InjectionScope(this);
@@ -45,9 +45,10 @@ public class InjectionContainer : IInjectionContainer, IInjectionProvider
 
     /// <summary>
     /// entry stays null when the value comes from the singleton cache or a fallback provider, so
-    /// callers cache nothing for it.
+    /// callers cache nothing for it. Entries are built, called and followed through the provider
+    /// that was asked: a scope, or this container.
     /// </summary>
-    private bool TryGetInjection(Type type, object? key, InjectionRequester requester, out IInjectionEntry? entry, [NotNullWhen(true)] out object? value)
+    private bool TryGetInjection(IInjectionProvider provider, Type type, object? key, InjectionRequester requester, out IInjectionEntry? entry, [NotNullWhen(true)] out object? value)
     {
         entry = null;
         value = null;
@@ -61,7 +62,7 @@ public class InjectionContainer : IInjectionContainer, IInjectionProvider
         {
             // Fallback results are never cached here, whatever lifespan the other provider gives
             // them.
-            value = FallbackProviders.Select(provider => provider.GetInjection(type, key, requester)).FirstOrDefault(injection => injection is not null);
+            value = FallbackProviders.Select(fallback => fallback.GetInjection(type, key is NullKey ? null : key, requester)).FirstOrDefault(injection => injection is not null);
             return value is not null;
         }
 
@@ -71,11 +72,11 @@ public class InjectionContainer : IInjectionContainer, IInjectionProvider
         {
             ConstantInjectionEntry constant => constant.Value,
 
-            FactoryInjectionEntry factory => factory.Factory(this, requester),
+            FactoryInjectionEntry factory => factory.Factory(provider, requester),
 
-            TypeInjectionEntry typeEntry => this.NewObject(typeEntry.Implementation),
+            TypeInjectionEntry typeEntry => provider.NewObject(typeEntry.Implementation),
 
-            RedirectionEntry redirection => GetInjection(redirection.TargetType, redirection.TargetKey, requester),
+            RedirectionEntry redirection => provider.GetInjection(redirection.TargetType, redirection.TargetKey, requester),
 
             _ => throw new Exception($"Unsupported injection entry type \"{entry.GetType().Name}\"."),
         };
@@ -143,7 +144,7 @@ public class InjectionContainer : IInjectionContainer, IInjectionProvider
             if (TryGetScopedInjection(type, key, out var value))
                 return value;
 
-            if (!container.TryGetInjection(type, key, requester, out var entry, out value))
+            if (!container.TryGetInjection(this, type, key, requester, out var entry, out value))
                 return null;
 
             // Singleton-cache hits and fallback results come back with no entry, so they are never
