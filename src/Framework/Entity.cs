@@ -122,9 +122,10 @@ public class Entity : WorkspaceObject, IInjectionProvider
         // Dependency resolution takes the highest priority.
         // You may use both entity components and [Dependency] in an entity.
         var dependency = requester.Member?.GetCustomAttribute<ComponentDependencyAttribute>();
-        // IsEnsuring attaches a missing component on demand; otherwise a missing component is
-        // injected as null.
-        return dependency?.IsEnsuring == true ? this.EnsureComponent(type) : GetComponent(type);
+        var injection = requester.Member?.GetCustomAttribute<ComponentInjectionAttribute>();
+        // IsEnsuring or IsEnsured attaches a missing component on demand; otherwise a missing
+        // component is injected as null.
+        return dependency?.IsEnsuring == true || injection?.IsEnsured == true ? this.EnsureComponent(type) : GetComponent(type);
     }
 
     /// <inheritdoc/>

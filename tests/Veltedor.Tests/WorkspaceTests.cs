@@ -11,9 +11,16 @@ public class WorkspaceTests
     {
         public bool Attached;
         protected override void OnAttach() => Attached = true;
+
+        [ComponentInjection(IsEnsured = true)]
+        public Spark? Spark;
     }
 
     public class Wheel : Component;
+
+    public class Spark : Component;
+
+    public class Seat : Component;
 
     public class Car : Entity
     {
@@ -22,6 +29,9 @@ public class WorkspaceTests
 
         [ComponentDependency(IsEnsuring = true)]
         public Wheel? Wheel { get; set; }
+
+        [ComponentInjection(IsEnsured = true)]
+        public Seat? Seat { get; set; }
     }
 
     public class Garage : Service
@@ -77,6 +87,9 @@ public class WorkspaceTests
 
         var engine = car.AttachComponent<Engine>();
         Assert.True(engine.Attached);
+        // Ensured component injections, of the entity and of a component, attach what is missing.
+        Assert.Same(car.RequireComponent<Seat>(), car.Seat);
+        Assert.Same(car.RequireComponent<Spark>(), engine.Spark);
         Assert.Same(car, engine.Entity);
         Assert.Same(engine, car.Engine);
         Assert.Same(engine, car.RequireComponent<Engine>());

@@ -26,9 +26,10 @@ public class EnsuredComponentProvider : IInjectionProvider
         if (requester.Instance is not Entity entity || requester.Member == null) return null;
         // Requested by a component dependency property or field.
         var dependency = requester.GetAttribute<ComponentDependencyAttribute>();
-        // Returns null when the requester is not an entity member; with IsEnsuring the component
-        // is attached on demand, otherwise only an already attached one is returned.
-        return dependency?.IsEnsuring == true ? entity.EnsureComponent(type) : entity.GetComponent(type);
+        var injection = requester.GetAttribute<ComponentInjectionAttribute>();
+        // Returns null when the requester is not an entity member; with IsEnsuring or IsEnsured the
+        // component is attached on demand, otherwise only an already attached one is returned.
+        return dependency?.IsEnsuring == true || injection?.IsEnsured == true ? entity.EnsureComponent(type) : entity.GetComponent(type);
     }
 
     /// <inheritdoc/>
