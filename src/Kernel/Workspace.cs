@@ -166,8 +166,9 @@ public class Workspace : IWorkspace
         if (!_objects.TryAdd(target.Identifier, target))
             throw new Exception($"Identifier conflict: #{target.Identifier} is already in use.");
         // Objects created while running are started immediately with a fresh batch context of
-        // their own; the returned task is not awaited.
-        if (IsRunning) ObjectUtility.InvokeOnStart(target, new BatchOperationContext());
+        // their own, but for a disabled user service, as in Startup; the returned task is not
+        // awaited.
+        if (IsRunning && target is not Service { Enable: false }) ObjectUtility.InvokeOnStart(target, new BatchOperationContext());
         return target;
     }
 
@@ -181,7 +182,7 @@ public class Workspace : IWorkspace
         // Removal comes first so a concurrent delete of the same identifier reports false instead
         // of stopping it twice.
         if (!_objects.TryRemove(identifier, out var target)) return false;
-        if (IsRunning) ObjectUtility.InvokeOnStop(target, new BatchOperationContext());
+        if (IsRunning && target is not Service { Enable: false }) ObjectUtility.InvokeOnStop(target, new BatchOperationContext());
         ObjectUtility.InvokeOnDelete(target);
         // Clearing the workspace after OnDelete lets delete hooks still use it.
         ObjectUtility.BindWorkspace(target, null);
@@ -210,6 +211,8 @@ public class Workspace : IWorkspace
                 // keeps its identity across restarts.
                 ObjectUtility.BindIdentifier(target, record.Identifier);
                 _objects.TryAdd(record.Identifier, target);
+                // A restored user service is registered under its type, as InstallService does.
+                if (target is Service service) _services[target.GetType()] = service;
             }
             // A newly created object is loaded a second time, now bound to the workspace, so
             // members that depend on it are restored too.

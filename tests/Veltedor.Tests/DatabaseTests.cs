@@ -94,7 +94,7 @@ public class DatabaseTests(StandInFixture fixture) : IClassFixture<StandInFixtur
     }
 
     [Fact]
-    public async Task EnabledUserServiceIsRestoredAsAnObject()
+    public async Task UserServiceStartsOnlyWhenEnabledAndIsRestored()
     {
         var database = fixture.NewDatabase();
         var workspace = new Workspace(database);
@@ -102,12 +102,17 @@ public class DatabaseTests(StandInFixture fixture) : IClassFixture<StandInFixtur
         var registry = workspace.InstallService<Registry>()!;
         registry.Count = 12;
         registry.Enable = true;
+        // A disabled service is neither started when installed nor stopped when uninstalled.
+        var garage = workspace.InstallService<WorkspaceTests.Garage>()!;
+        Assert.True(workspace.UninstallService<WorkspaceTests.Garage>());
+        Assert.Equal((1, 0, 0), (registry.Starts, garage.Starts, garage.Stops));
         await workspace.Shutdown();
 
         var restored = new Workspace(database);
         await restored.Startup();
         var loaded = restored.GetObject<Registry>(registry.Identifier)!;
         Assert.Equal((12, true, 1), (loaded.Count, loaded.Enable, loaded.Starts));
+        Assert.Same(loaded, restored.GetService<Registry>());
     }
 
     [Fact]

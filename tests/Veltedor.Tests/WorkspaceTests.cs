@@ -64,6 +64,9 @@ public class WorkspaceTests
         // Queued entries reach handlers only through the distributor that Startup starts.
         center.SubmitLog(LogItem.Allocate(Microsoft.Extensions.Logging.LogLevel.Information, "queued", DateTime.Now, Guid.Empty, null, null, null));
         await workspace.Shutdown();
+        // A second run starts and stops LogCenter again.
+        await workspace.Startup();
+        await workspace.Shutdown();
 
         Assert.Equal(["queued"], handler.Messages);
         Assert.True(workspace.UninstallWorkspaceService(typeof(LogCenter)));

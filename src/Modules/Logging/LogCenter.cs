@@ -50,10 +50,11 @@ namespace Veltedor.Modules.Logging
 
         protected override async Task Shutdown()
         {
-            // The exchange makes a second Shutdown await a completed task. Completing the writer
-            // lets ReadAllAsync drain the queued entries and then end.
+            // The exchange makes a second Shutdown await a completed task, and TryComplete leaves a
+            // completed writer as it is. Completing the writer lets ReadAllAsync drain the queued
+            // entries and then end.
             Task distributor = Interlocked.Exchange(ref _distributor, null) ?? Task.CompletedTask;
-            _channel.Writer.Complete();
+            _channel.Writer.TryComplete();
             await distributor;
         }
     }
