@@ -2,6 +2,11 @@ using Veltedor.Modules.Eventing;
 
 namespace Veltedor.Tests;
 
+internal class Order
+{
+    public int Number;
+}
+
 public class EventTests
 {
     [Fact]
@@ -26,6 +31,15 @@ public class EventTests
         weakEvent.Invoke(4, "d");
 
         Assert.Equal(["first 1 a", "again 1", "second a", "again 2", "second b", "second c"], calls);
+
+        // A delegate over a non-public type of the caller's own assembly is invoked too.
+        var orders = new WeakEvent<Action<Order>>();
+        var handled = new WeakEvent<EventHandler<Order>>();
+        orders.Add(first, order => calls.Add($"order {order.Number}"));
+        handled.Add(first, (_, order) => calls.Add($"handled {order.Number}"));
+        orders.Invoke(new Order { Number = 5 });
+        handled.Invoke(this, new Order { Number = 6 });
+        Assert.Equal(["order 5", "handled 6"], calls[^2..]);
     }
 
     [Fact]

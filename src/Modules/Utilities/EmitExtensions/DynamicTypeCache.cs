@@ -32,5 +32,15 @@ public class DynamicTypeCache(
         });
     }
 
-    public Type GetDynamicType(Type type) => _types.GetValue(type, target => creator(GetDynamicModule(target.Assembly), target));
+    /// <summary>
+    /// The module's assembly may also ignore access checks to the assemblies of the type's generic
+    /// arguments, so a type such as Action&lt;Order&gt; can use an Order that is not public.
+    /// </summary>
+    public Type GetDynamicType(Type type) => _types.GetValue(type, target =>
+    {
+        var module = GetDynamicModule(target.Assembly);
+        foreach (var argument in target.GetGenericArguments())
+            ((AssemblyBuilder)module.Assembly).SetCustomAttribute(IgnoresAccessChecksToAttribute.Create(argument.Assembly));
+        return creator(module, target);
+    });
 }
