@@ -43,9 +43,9 @@ public class Entity : WorkspaceObject, IInjectionProvider
     {
         if (!type.IsAssignableTo(typeof(Component)))
             throw new ArgumentException($"Type \"{type.Name}\" is not a component type.", nameof(type));
-        // GetOrAdd makes attaching an already attached type return the existing component; under a
-        // race the factory may still run more than once.
-        return _components.GetOrAdd(type, componentType =>
+        // GetOrAdd makes attaching an already attached type return the existing component; the lock
+        // keeps two threads from both running the factory.
+        lock (_components) return _components.GetOrAdd(type, componentType =>
         {
             // The entity is the provider, so the component's injected members resolve against this
             // entity's components first.

@@ -44,11 +44,10 @@ public class BatchOperationContext : IBatchOperationContext
         }
 
         // Waiting on an object creates its completion source, so a later Complete for that object
-        // resolves this task.
-        return _tasks.GetOrAdd(target,
-                   _ => new TaskCompletionSource())
-               ?.Task
-               ?? Task.CompletedTask;
+        // resolves this task; once the whole context is complete, it resolves at once.
+        var source = _tasks.GetOrAdd(target, _ => new TaskCompletionSource());
+        if (_completion.Task.IsCompleted) source?.TrySetResult();
+        return source?.Task ?? Task.CompletedTask;
     }
 
     /// <summary>
@@ -60,6 +59,8 @@ public class BatchOperationContext : IBatchOperationContext
         if (target is null)
         {
             _completion.SetResult();
+            // Everything being done, the waits on single objects end too.
+            foreach (var (_, source) in _tasks) source?.TrySetResult();
         }
         else
         {

@@ -67,8 +67,9 @@ public class SnapshotCollection
     /// <returns>包含快照记录集合的异步可枚举数据.</returns>
     public async IAsyncEnumerable<SnapshotRecord> ListSnapshots()
     {
-        // An empty filter matches every record; results arrive in batches from the cursor.
-        var cursor = await _collection.FindAsync(Builders<SnapshotRecord>.Filter.Empty);
+        // An empty filter matches every record; results arrive in batches from the cursor, which is
+        // disposed however the enumeration ends.
+        using var cursor = await _collection.FindAsync(Builders<SnapshotRecord>.Filter.Empty);
 
         while (await cursor.MoveNextAsync())
         {

@@ -160,9 +160,9 @@ public class Workspace : IWorkspace
         // reach it.
         ObjectUtility.BindWorkspace(target, this);
         provider.NewObject(target);
-        ObjectUtility.InvokeOnCreate(target);
-        // The object is registered only after OnCreate; a duplicate identifier throws, leaving the
-        // created object unregistered.
+        ObjectUtility.InvokeOnCreate(target).GetAwaiter().GetResult();
+        // The object is registered only after OnCreate has finished; a duplicate identifier throws,
+        // leaving the created object unregistered.
         if (!_objects.TryAdd(target.Identifier, target))
             throw new Exception($"Identifier conflict: #{target.Identifier} is already in use.");
         // Objects created while running are started immediately with a fresh batch context of
@@ -182,9 +182,10 @@ public class Workspace : IWorkspace
         // Removal comes first so a concurrent delete of the same identifier reports false instead
         // of stopping it twice.
         if (!_objects.TryRemove(identifier, out var target)) return false;
-        if (IsRunning && target is not Service { Enable: false }) ObjectUtility.InvokeOnStop(target, new BatchOperationContext());
-        ObjectUtility.InvokeOnDelete(target);
-        // Clearing the workspace after OnDelete lets delete hooks still use it.
+        if (IsRunning && target is not Service { Enable: false }) ObjectUtility.InvokeOnStop(target, new BatchOperationContext()).GetAwaiter().GetResult();
+        ObjectUtility.InvokeOnDelete(target).GetAwaiter().GetResult();
+        // Clearing the workspace after the stop and delete hooks have finished lets them still use
+        // it.
         ObjectUtility.BindWorkspace(target, null);
         return true;
     }

@@ -90,6 +90,12 @@ public class DatabaseTests(StandInFixture fixture) : IClassFixture<StandInFixtur
             (loaded.Name, loaded.Rating, string.Join(",", loaded.Tags), loaded.Scores["chess"], loaded.Day, loaded.Home.City));
         Assert.IsType<Entity>(restored.GetObject(entity.Identifier));
         Assert.Equal("Keeper", restored.GetObject<LoggerComponent>(logger.Identifier)!.AuthorName);
+
+        // Asynchronous hooks of a running workspace finish, in order, before the call returns.
+        var journal = restored.CreateObject<WorkspaceTests.Journal>();
+        Assert.Equal(["created"], journal.Steps);
+        Assert.True(restored.DeleteObject(journal.Identifier));
+        Assert.Equal(["created", "stopped True", "deleted True"], journal.Steps);
         await restored.Shutdown();
     }
 

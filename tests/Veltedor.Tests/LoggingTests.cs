@@ -15,6 +15,8 @@ public class LoggingTests
         var center = (LogCenter)workspace.InstallWorkspaceService(typeof(LogCenter))!;
         var handler = new ListHandler();
         center.LogHandlers[typeof(ListHandler)] = handler;
+        // A handler that always fails keeps neither the others nor later entries from being handled.
+        center.LogHandlers[typeof(FailingHandler)] = new FailingHandler();
         await workspace.Startup();
         return (workspace, center, handler);
     }
@@ -66,6 +68,11 @@ public class LoggingTests
             $"Warning|{entity.Identifier}|{nameof(LoggingTests)}||from requester||"
         ], handler.Lines);
         Assert.Throws<Exception>(() => ((IInjectionProvider)source).GetInjection(typeof(string)));
+    }
+
+    private class FailingHandler : ILogHandler
+    {
+        public void HandleLog(LogItem log) => throw new InvalidOperationException("unreachable");
     }
 
     [Fact]

@@ -34,6 +34,32 @@ public class WorkspaceTests
         public Seat? Seat { get; set; }
     }
 
+    /// <summary>
+    /// Hooks that finish only after awaiting, and note whether the workspace was still bound.
+    /// </summary>
+    public class Journal : Entity
+    {
+        public readonly List<string> Steps = [];
+
+        protected override async Task OnCreate()
+        {
+            await Task.Delay(10);
+            Steps.Add("created");
+        }
+
+        protected override async Task OnStop(IBatchOperationContext context)
+        {
+            await Task.Delay(10);
+            Steps.Add($"stopped {Workspace is not null}");
+        }
+
+        protected override async Task OnDelete()
+        {
+            await Task.Delay(10);
+            Steps.Add($"deleted {Workspace is not null}");
+        }
+    }
+
     public class Garage : Service
     {
         public int Starts, Stops;
@@ -105,6 +131,29 @@ public class WorkspaceTests
         Assert.Null(workspace.GetObject(engine.Identifier));
         Assert.Throws<Exception>(() => car.RequireComponent<Engine>());
         Assert.NotSame(engine, car.EnsureComponent<Engine>());
+    }
+
+    [Fact]
+    public void AsynchronousHooksFinishBeforeCreateAndDeleteReturn()
+    {
+        var workspace = new DevelopmentWorkspace();
+        var journal = workspace.CreateObject<Journal>();
+        Assert.Equal(["created"], journal.Steps);
+        Assert.True(workspace.DeleteObject(journal.Identifier));
+        Assert.Equal(["created", "deleted True"], journal.Steps);
+        Assert.Null(journal.Workspace);
+    }
+
+    [Fact]
+    public void CompletingTheWholeBatchEndsTheWaitsOnEachObject()
+    {
+        var workspace = new DevelopmentWorkspace();
+        var context = new BatchOperationContext();
+        var before = context.Wait(workspace.CreateObject<Entity>());
+        context.Complete();
+
+        Assert.True(before.IsCompleted);
+        Assert.True(context.Wait(workspace.CreateObject<Entity>()).IsCompleted);
     }
 
     [Fact]

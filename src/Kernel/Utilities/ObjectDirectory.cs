@@ -48,9 +48,9 @@ public class ObjectDirectory
         // The workspace is bound before injection and OnCreate so both can use it.
         BindObjectWorkspace(target, _workspace);
         provider.NewObject(target);
-        OnCreate(target);
-        // Registration happens after OnCreate; a duplicate identifier throws and the object is not
-        // tracked.
+        OnCreate(target).GetAwaiter().GetResult();
+        // Registration happens after OnCreate has finished; a duplicate identifier throws and the
+        // object is not tracked.
         if (!_objects.TryAdd(target.Identifier, target))
             throw new Exception($"Identifier conflict: #{target.Identifier} is already in use.");
         // Unlike the workspace, the directory never starts objects; lifecycle start and stop are
@@ -68,8 +68,8 @@ public class ObjectDirectory
         // Removing first makes a concurrent second delete return false rather than run OnDelete
         // twice.
         if (!_objects.TryRemove(identifier, out var target)) return false;
-        OnDelete(target);
-        // The workspace is cleared only after OnDelete so the hook can still reach it.
+        OnDelete(target).GetAwaiter().GetResult();
+        // The workspace is cleared only after OnDelete has finished so the hook can still reach it.
         BindObjectWorkspace(target, null);
         return true;
     }

@@ -22,8 +22,10 @@ namespace Veltedor.Modules.Logging
 
         private void HandleLog(LogItem log)
         {
+            // A handler that throws, such as an upload to an unreachable database, loses only its
+            // own handling of this entry; the other handlers and later entries still run.
             foreach (var (_, handler) in LogHandlers)
-                handler.HandleLog(log);
+                try { handler.HandleLog(log); } catch (Exception) { }
             
             // Recycled only after every handler has run, so no handler may keep the item after
             // HandleLog returns.

@@ -10,7 +10,8 @@ namespace Veltedor.Modules.Remoting;
 
 /// <summary>
 /// Builds, once per target type, a runtime type that derives from the target type, implements
-/// IRemoteCallClient and overrides the target's public virtual instance methods with remote calls.
+/// IRemoteCallClient and overrides the public virtual instance methods that the target's module
+/// declares with remote calls.
 /// </summary>
 public static class RemoteCallClientGenerator
 {
@@ -44,10 +45,11 @@ public static class RemoteCallClientGenerator
         GeneratePropertyContext(context);
 
         // Only virtual methods that are not sealed can be overridden through DefineMethodOverride;
-        // other public methods are left as they are on the generated type.
+        // other public methods are left as they are on the generated type, as are methods of other
+        // modules, such as object's, whose metadata tokens the server cannot tell from its own.
         foreach (var method in targetType.GetMethods(BindingFlags.Public | BindingFlags.Instance))
         {
-            if (!method.IsVirtual || method.IsFinal) continue;
+            if (!method.IsVirtual || method.IsFinal || method.Module != targetType.Module) continue;
             GenerateRedirectorMethod(context, method);
         }
 

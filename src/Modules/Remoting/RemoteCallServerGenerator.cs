@@ -37,8 +37,11 @@ public static class RemoteCallServerGenerator
         // included, and object's methods among them.
         foreach (var method in targetType.GetMethods())
         {
-            // This pattern skips only methods that are neither public nor protected internal.
-            if (method is { IsPublic: false, IsFamilyOrAssembly: false }) continue;
+            // This pattern skips methods that are neither public nor protected internal, static
+            // methods, which have no target to call, and methods of other modules, such as object's,
+            // whose metadata tokens may equal the target's own.
+            if (method is { IsPublic: false, IsFamilyOrAssembly: false } or { IsStatic: true }
+                || method.Module != targetType.Module) continue;
             context.RedirectorMethods[method] = BuildRedirectorMethod(context, method);
         }
 
@@ -115,8 +118,8 @@ public static class RemoteCallServerGenerator
         {
             code.LoadArgument0();
             code.LoadField(remoteMethodsField);
-            // Metadata tokens are unique only within a single module, so inherited methods from
-            // other modules can collide with them.
+            // Metadata tokens are unique only within a single module, which is why only the target
+            // module's methods are listed.
             code.LoadLiteral(methodInfo.MetadataToken);
             code.EmitMethodInfo(methodInfo);
             code.CallVirtual(dictionaryAddMethod!);
