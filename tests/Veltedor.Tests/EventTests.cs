@@ -1,4 +1,5 @@
 using Veltedor.Modules.Eventing;
+using Veltedor.Modules.Utilities;
 
 namespace Veltedor.Tests;
 
@@ -40,6 +41,34 @@ public class EventTests
         orders.Invoke(new Order { Number = 5 });
         handled.Invoke(this, new Order { Number = 6 });
         Assert.Equal(["order 5", "handled 6"], calls[^2..]);
+
+        // A handler may add another for its own owner while the event is being invoked.
+        var growing = new WeakEvent<Action>();
+        growing.Add(first, () => growing.Add(first, () => calls.Add("added")));
+        growing.Invoke();
+        growing.Invoke();
+        Assert.Equal("added", calls[^1]);
+    }
+
+    [Fact]
+    public void ConditionalWeakEventHandlerMayRemoveItselfWhileInvoked()
+    {
+        var calls = new List<string>();
+        var owner = new object();
+        var conditional = new ConditionalWeakEvent<Action>();
+        Action once = null!;
+        once = () =>
+        {
+            calls.Add("once");
+            conditional.Remove(owner, once);
+        };
+        conditional.Add(owner, once);
+        conditional.Add(owner, () => calls.Add("always"));
+
+        conditional.Invoke(handler => handler());
+        conditional.Invoke(handler => handler());
+
+        Assert.Equal(["once", "always", "always"], calls);
     }
 
     [Fact]

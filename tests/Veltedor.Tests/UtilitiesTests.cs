@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using Veltedor.Modules.Utilities;
 using Veltedor.Modules.Utilities.ObservableContainers;
 using Veltedor.Modules.Utilities.Referencing;
 
@@ -18,6 +19,47 @@ public class UtilitiesTests
         Assert.Equal([10, 20, 7, 40, 50], collection);
         collection.Add(8);
         Assert.Equal([10, 20, 7, 40, 50, 8], collection);
+
+        // A null value is looked for and removed like any other.
+        var texts = new RefCollection<string>();
+        texts.Add("a");
+        Assert.False(texts.Contains((string)null!));
+        Assert.False(texts.Remove((string)null!));
+        texts.Add(null!);
+        Assert.True(texts.Contains((string)null!));
+        Assert.True(texts.Remove((string)null!));
+    }
+
+    public interface IDisposable;
+
+    /// <summary>
+    /// Two constructed forms of one generic interface, and an interface named like System.IDisposable.
+    /// </summary>
+    public class Forms : IComparable<int>, IComparable<string>, IDisposable
+    {
+        public int CompareTo(int other) => 0;
+        public int CompareTo(string? other) => 0;
+    }
+
+    [Fact]
+    public void TryMatchInterfaceFindsConstructedFormsAndIgnoresNamesakes()
+    {
+        Assert.True(typeof(Forms).TryMatchInterface(typeof(IComparable<>), out var matched));
+        Assert.Equal(typeof(IComparable<>), matched.GetGenericTypeDefinition());
+        Assert.False(typeof(Forms).TryMatchInterface(typeof(System.IDisposable), out _));
+        Assert.True(typeof(Forms).TryMatchInterface(typeof(IDisposable), out matched));
+        Assert.Equal(typeof(IDisposable), matched);
+    }
+
+    [Fact]
+    public void ShallowCloneCopiesAClassInstance()
+    {
+        var shape = new Shape { Name = "original" };
+        var clone = ObjectCopier.ShallowClone(ref shape);
+
+        Assert.NotSame(shape, clone);
+        Assert.Equal("original", clone.Name);
+        Assert.Same(shape.Corners, clone.Corners);
     }
 
     [Fact]

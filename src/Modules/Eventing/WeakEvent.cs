@@ -50,7 +50,9 @@ public class WeakEvent<TDelegate> : IWeakEvent<TDelegate>
 	public void Add(object owner, TDelegate handler)
 	{
 		// Due to the initiative being thread safe it is unlikely for the expression to be evaluated more than once
-		_handlers.GetOrCreateValue(owner).AddLast(handler);
+		// Each owner's list is changed and copied only under its own lock.
+		var list = _handlers.GetOrCreateValue(owner);
+		lock (list) list.AddLast(handler);
 	}
 
 	/// <inheritdoc />
@@ -58,7 +60,8 @@ public class WeakEvent<TDelegate> : IWeakEvent<TDelegate>
 	{
 		// Removes only the first matching handler. Returns false if the owner is unknown or the
 		// handler is not in its list.
-		return _handlers.TryGetValue(owner, out var list) && list.Remove(handler);
+		if (!_handlers.TryGetValue(owner, out var list)) return false;
+		lock (list) return list.Remove(handler);
 	}
 
 	/// <inheritdoc />
@@ -71,7 +74,9 @@ public class WeakEvent<TDelegate> : IWeakEvent<TDelegate>
 	public void Clear() => _handlers.Clear();
 
 	/// <summary>
-	/// Yields the handlers of owners still present in the table, flattened owner by owner.
+	/// Yields the handlers of owners still present in the table, flattened owner by owner. Each
+	/// owner's handlers are copied when that owner is reached, so handlers may be added or removed
+	/// while the event is being invoked.
 	/// </summary>
 	IEnumerator<TDelegate> IEnumerable<TDelegate>.GetEnumerator() => GetEnumerator();
 
@@ -79,7 +84,10 @@ public class WeakEvent<TDelegate> : IWeakEvent<TDelegate>
 
 	/// <inheritdoc />
 	public IEnumerator<TDelegate> GetEnumerator() =>
-		_handlers.SelectMany(pair => pair.Value).GetEnumerator();
+		_handlers.SelectMany(pair =>
+		{
+			lock (pair.Value) return pair.Value.ToArray();
+		}).GetEnumerator();
 
 #endregion
 }

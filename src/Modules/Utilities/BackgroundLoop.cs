@@ -25,19 +25,23 @@ public class BackgroundLoop(Func<CancellationToken, Task> action)
 
 	public void Start()
 	{
-		if (_worker != null)
-			return;
+		// Checked and set under the lock, so two concurrent starts run one loop.
+		lock (_lock)
+		{
+			if (_worker != null)
+				return;
 
-		CancellationTokenSource cancellation = new();
+			CancellationTokenSource cancellation = new();
 
-		Task task = Task.Factory.StartNew(
-			async () => await Execute(cancellation.Token),
-			cancellation.Token,
-			TaskCreationOptions.LongRunning,
-			TaskScheduler.Default
-		).Unwrap();
+			Task task = Task.Factory.StartNew(
+				async () => await Execute(cancellation.Token),
+				cancellation.Token,
+				TaskCreationOptions.LongRunning,
+				TaskScheduler.Default
+			).Unwrap();
 
-		_worker = (task, cancellation);
+			_worker = (task, cancellation);
+		}
 	}
 
 	public async Task Stop()
@@ -52,8 +56,9 @@ public class BackgroundLoop(Func<CancellationToken, Task> action)
 		if (worker == null)
 			return;
 
-		// Only signals cancellation; the returned task does not wait for the running action to
-		// finish.
+		// Only signals cancellation, then releases the source; the returned task does not wait for
+		// the running action to finish.
 		await worker.Value.Item2.CancelAsync();
+		worker.Value.Item2.Dispose();
 	}
 }

@@ -78,8 +78,9 @@ public class ConditionalWeakEvent<THandler> : IEnumerable<THandler> where THandl
 				break;
 			
 			// Cancellation is checked before each handler, so a handler that cancels the token
-			// stops the ones after it.
-			foreach (THandler handler in handlers.TakeWhile(_ => !cancellationToken.IsCancellationRequested))
+			// stops the ones after it. The handlers are copied first, so one may add or remove
+			// handlers of the same owner.
+			foreach (THandler handler in handlers.ToArray().TakeWhile(_ => !cancellationToken.IsCancellationRequested))
 				invoker(handler);
 		}
 	}
@@ -96,5 +97,5 @@ public class ConditionalWeakEvent<THandler> : IEnumerable<THandler> where THandl
 	/// Enumerates all handlers of the event
 	/// </summary>
 	/// <returns>The enumeratable</returns>
-	public IEnumerator<THandler> GetEnumerator() => _handlers.SelectMany(pair => pair.Value).GetEnumerator();
+	public IEnumerator<THandler> GetEnumerator() => _handlers.SelectMany(pair => pair.Value.ToArray()).GetEnumerator();
 }

@@ -13,12 +13,24 @@ public static class ObjectCopier
         Unsafe.Copy(ref destination, Unsafe.AsPointer(ref source));
     }
     
+    /// <summary>
+    /// A class instance is cloned through object.MemberwiseClone, since copying its bytes would only
+    /// copy the reference; a value is copied byte for byte.
+    /// </summary>
     public static unsafe TObject ShallowClone<TObject>(ref TObject target)
     {
+        if (target is not null && !typeof(TObject).IsValueType) return (TObject)MemberwiseClone(target);
+
         var instance = (TObject)RuntimeHelpers.GetUninitializedObject(typeof(TObject));
         
         Unsafe.Copy(ref instance, Unsafe.AsPointer(ref target));
         
         return instance;
     }
+
+    /// <summary>
+    /// Unsafely invokes the protected <see cref="object.MemberwiseClone"/> method on the specified object.
+    /// </summary>
+    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "MemberwiseClone")]
+    private static extern object MemberwiseClone(object target);
 }

@@ -20,16 +20,18 @@ public static class TypeExtensions
                 return true;
             }
 
-            // GetInterface looks up by simple name and throws AmbiguousMatchException when several
-            // constructed forms share it.
-            matchedInterfaceType = type.GetInterface(interfaceType.Name);
+            // The first implemented interface that is the requested one or, for a generic
+            // definition, one of its constructed forms, whatever namespace other interfaces of the
+            // same name come from.
+            matchedInterfaceType = type.GetInterfaces().FirstOrDefault(candidate => candidate == interfaceType
+                || isGeneric && candidate.IsGenericType && candidate.GetGenericTypeDefinition() == interfaceType);
             if (matchedInterfaceType == null)
                 return false;
             
             if (matchedInterfaceType == interfaceType)
                 return true;
 
-            // Name match with matching genericity is accepted without comparing the definition.
+            // A constructed form of the requested definition is accepted.
             if (matchedInterfaceType.IsGenericType == isGeneric)
                 return true;
             

@@ -16,7 +16,7 @@ public class XmlExceptionEntry : IExceptionEntry
 	public XmlExceptionEntry(XmlElement element)
 	{
 		// GetAttribute returns an empty string, not null, when cref is absent. The description is
-		// trimmed, unlike in XmlParameterEntry.
+		// trimmed, as in XmlParameterEntry.
 		TypeEntryName = element.GetAttribute("cref");
 		Description = element.GetTrimmedInnerText();
 	}

@@ -17,8 +17,9 @@ public class XmlParameterEntry : IParameterEntry
 	{
 		// A missing name attribute yields an empty string.
 		ParameterName = element.GetAttribute("name");
-		// Untrimmed, so line breaks and indentation from the XML layout remain in the description.
-		Description = element.InnerText;
+		// Trimmed, as exception and summary texts are, so the XML layout does not remain in the
+		// description.
+		Description = element.GetTrimmedInnerText();
 	}
 
 #endregion

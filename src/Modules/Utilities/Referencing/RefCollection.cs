@@ -98,8 +98,8 @@ public class RefCollection<TValue> : IRefCollection<TValue>, IReadOnlyRefCollect
                 if (!element.IsValid)
                     continue;
                 
-                // Throws NullReferenceException when value is null and TValue is a reference type.
-                if (!value.Equals(element.Value))
+                // The default comparer also compares a null value.
+                if (!EqualityComparer<TValue>.Default.Equals(value, element.Value))
                     continue;
                 
                 index = i;
@@ -120,7 +120,7 @@ public class RefCollection<TValue> : IRefCollection<TValue>, IReadOnlyRefCollect
         using (_lock.EnterScope())
         {
             return _elements.Where(element => element.IsValid)
-                .Any(element => value.Equals(element.Value));
+                .Any(element => EqualityComparer<TValue>.Default.Equals(value, element.Value));
         }
     }
 
@@ -144,15 +144,16 @@ public class RefCollection<TValue> : IRefCollection<TValue>, IReadOnlyRefCollect
 
         using var scope = _lock.EnterScope();
 
-        var lowBound = (IntPtr)Unsafe.AsPointer(ref _elements[0].Value);
-        var highBound = (IntPtr)Unsafe.AsPointer(ref _elements[^1].Value);
-        var valuePtr = (IntPtr)Unsafe.AsPointer(ref value);
+        // Offsets between managed references stay right when a garbage collection moves the array,
+        // which raw addresses of the unpinned array would not.
+        var highBound = Unsafe.ByteOffset(ref _elements[0].Value, ref _elements[^1].Value);
+        var valueOffset = Unsafe.ByteOffset(ref _elements[0].Value, ref value);
 
-        if (valuePtr < lowBound || valuePtr > highBound)
+        if (valueOffset < 0 || valueOffset > highBound)
             return null;
 
         // Element spacing is the element size, e.g. offset 48 with size 16 gives index 3.
-        var index = (valuePtr - lowBound).ToInt64() / Unsafe.SizeOf<Element>();
+        var index = valueOffset.ToInt64() / Unsafe.SizeOf<Element>();
         
         return _elements[index].Reference;
     }
