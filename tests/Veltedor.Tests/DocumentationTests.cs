@@ -1,4 +1,5 @@
 using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
 using Veltedor.Modules.Documenting;
 using Veltedor.Modules.Documenting.Xml;
 using Veltedor.Modules.Injecting;
@@ -101,5 +102,20 @@ public class DocumentationTests
         Assert.Equal(BsonDocument.Parse("{ description: 'The name of the shape. Remarks:Unique within a drawing.', type: 'string' }"), shape["properties"]["Name"]);
         Assert.Equal("The corners of the shape.", shape["properties"]["Corners"]["description"].AsString);
         Assert.False(shape["properties"]["Tags"].AsBsonDocument.Contains("description"));
+
+        // Written as text, the schema takes the settings the caller gives.
+        var text = new StringWriter();
+        var writer = SchemaWriterFactory.Create(text, settings => settings.Indent = true);
+        writer.WriteStartDocument();
+        context.GetSerializer(typeof(int)).GenerateJsonSchema(writer);
+        writer.WriteEndDocument();
+        writer.Flush();
+        Assert.Contains("\n", text.ToString());
+
+        // A schema read back from BSON grows in place, and its clone keeps every property.
+        var stored = BsonSerializer.Deserialize<ObjectSchemaDocument>(new ObjectSchemaDocument().WithProperty("A", SchemaType.Integer).ToBson());
+        stored.AddProperty("B", new BsonDocument());
+        Assert.Equal(new BsonArray { "A", "B" }, stored["required"]);
+        Assert.Equal(["A", "B"], stored.Clone()["properties"].AsBsonDocument.Names);
     }
 }

@@ -52,6 +52,35 @@ public class Drawing
     public Shape? Empty;
 }
 
+/// <summary>
+/// A value that adds a field of its own to its snapshot and reads it back.
+/// </summary>
+public struct Reading : ICustomizedSerialization
+{
+    public int Value;
+
+    [SnapshotOptions(Ignored = true)]
+    public int Doubled;
+
+    public void OnLoadSnapshot(SnapshotReader reader, ISerializationProvider context)
+    {
+        reader.Locate("Doubled");
+        Doubled = reader.ReadInt32();
+    }
+
+    public void OnSaveSnapshot(IBsonWriter writer, ISerializationProvider context)
+    {
+        writer.WriteName("Doubled");
+        writer.WriteInt32(Value * 2);
+    }
+}
+
+/// <summary>
+/// An open serializer that fixes the key type of the dictionaries it serves.
+/// </summary>
+public class NumberKeyedSerializer<TValue>(ISnapshotSerializer<int> keys, ISnapshotSerializer<TValue> values)
+    : DictionarySerializer<int, TValue>(keys, values);
+
 public class SerializationTests
 {
     /// <summary>
@@ -73,9 +102,8 @@ public class SerializationTests
         return document;
     }
 
-    private static T Load<T>(SerializationContext context, SnapshotReader reader)
+    private static T Load<T>(SerializationContext context, SnapshotReader reader, T value = default!)
     {
-        T value = default!;
         reader.ReadStartDocument();
         context.LoadMember(ref value, reader, "Value");
         reader.ReadEndDocument();
@@ -142,6 +170,8 @@ public class SerializationTests
         // A null cell is written as BSON null and loads back as null.
         var texts = new[,] { { "a", null }, { null, "d" } };
         Assert.Equal(texts, RoundTrip(texts));
+        // An empty first dimension is written as null and keeps the other lengths.
+        Assert.Equal(3, RoundTrip(new int[0, 3]).GetLength(1));
     }
 
     [Fact]
@@ -163,6 +193,28 @@ public class SerializationTests
         Assert.Null(RoundTrip<Dictionary<int, string>?>(null));
         Assert.Equal(new KeyValuePair<string, int>("key", 3), RoundTrip(new KeyValuePair<string, int>("key", 3)));
         Assert.Null(RoundTrip<List<int>?>(null));
+
+        // A stored null replaces the dictionary a member held, and a sequence that cannot grow is
+        // replaced by the loaded list.
+        var context = NewContext();
+        SnapshotReader Stored(BsonValue value) => SnapshotReaderFactory.Create(new BsonDocument("Value", value));
+        Assert.Null(Load<IDictionary<int, string>>(context, Stored(BsonNull.Value), new Dictionary<int, string> { [1] = "one" }));
+        Assert.Null(Load<IReadOnlyDictionary<int, string>>(context, Stored(BsonNull.Value), new Dictionary<int, string> { [1] = "one" }));
+        Assert.Null(Load<Dictionary<string, int>>(context, Stored(BsonNull.Value), new() { ["one"] = 1 }));
+        Assert.Null(Load<IReadOnlyDictionary<string, int>>(context, Stored(BsonNull.Value), new Dictionary<string, int> { ["one"] = 1 }));
+        Assert.Equal([1, 2], Load<IEnumerable<int>>(context, Stored(new BsonArray { 1, 2 }), new[] { 9 }));
+
+        // At the end of the enclosing document there is no dictionary to load.
+        var ended = SnapshotReaderFactory.Create(new BsonDocument());
+        ended.ReadStartDocument();
+        IDictionary<int, string> missing = new Dictionary<int, string>();
+        context.RequireSerializer<IDictionary<int, string>>().LoadSnapshot(ref missing, ended);
+        Assert.Null(missing);
+        ended.ReadEndDocument();
+
+        // An open serializer may fix some of the target's type arguments.
+        context.SetSerializer(typeof(IDictionary<,>), typeof(NumberKeyedSerializer<>));
+        Assert.IsType<NumberKeyedSerializer<bool>>(context.GetSerializer(typeof(IDictionary<int, bool>)));
     }
 
     [Fact]
@@ -201,6 +253,9 @@ public class SerializationTests
         Assert.Equal(("inner", 0.5), (circle.Name, circle.Radius));
         Assert.Null(drawing.Empty);
         Assert.Equal(typeof(Circle).AssemblyQualifiedName, document["Value"]["Main"]["!Type"].AsString);
+
+        // A value with its own snapshot hooks has them called on the value itself.
+        Assert.Equal((4, 8), (RoundTrip(new Reading { Value = 4 }).Value, RoundTrip(new Reading { Value = 4 }).Doubled));
     }
 
     [Fact]
@@ -214,6 +269,15 @@ public class SerializationTests
         // A type header naming a type outside the member's hierarchy is refused.
         var header = new BsonDocument { ["!Type"] = typeof(Uri).AssemblyQualifiedName, ["!Value"] = new BsonDocument() };
         Assert.Throws<FormatException>(() => Load<Shape>(context, SnapshotReaderFactory.Create(new BsonDocument("Value", header))));
+
+        // A document whose header was checked and then skipped leaves the next name to be read.
+        var reader = SnapshotReaderFactory.Create(new BsonDocument { ["Value"] = new BsonDocument("Inner", 1), ["After"] = 2 });
+        reader.ReadStartDocument();
+        reader.Locate("Value");
+        Assert.False(reader.CheckSpecialHeader(out _));
+        reader.SkipValue();
+        reader.ReadBsonType();
+        Assert.Equal("After", reader.ReadName(Utf8NameDecoder.Instance));
     }
 
     [Fact]

@@ -60,6 +60,9 @@ public class SerializationContext
         _specificSerializerEntries.TryRemove(targetType, out _);
         _genericSerializerTypes.TryRemove(targetType, out _);
         _cachedSerializers.TryRemove(targetType, out _);
+        // Serializers cached for constructed forms of a generic definition go too.
+        foreach (var type in _cachedSerializers.Keys.Where(type => type.IsGenericType && type.GetGenericTypeDefinition() == targetType))
+            _cachedSerializers.TryRemove(type, out _);
     }
     public virtual void SetSerializer(Type targetType, ISnapshotSerializer serializer)
     {
@@ -200,9 +203,9 @@ public class SerializationContext
             // map targetType's actual arguments onto the serializer's type parameters.
             Type? getSerInterfaceGenericType = serType
                 .GetInterface(typeof(ISnapshotSerializer<>).Name)?.GetGenericArguments()[0];
-            // The array is sized by targetType's argument count, so the open serializer must
-            // declare the same number of type parameters.
-            Type[] serGenericTypeArgs = new Type[targetType.GetGenericArguments().Length];
+            // The array is sized by the open serializer's own type parameters, which may be fewer
+            // than targetType's arguments when the serializer fixes some of them.
+            Type[] serGenericTypeArgs = new Type[serType.GetGenericArguments().Length];
             GenericParameterInjector.Inject(targetType, getSerInterfaceGenericType!, serGenericTypeArgs);
 
             Type actualSerType = serType.MakeGenericType(serGenericTypeArgs);

@@ -206,6 +206,9 @@ public static class SerializerGenerator
                 _code.Emit(OpCodes.Ldarg_0);
                 _code.Emit(OpCodes.Callvirt, typeof(SnapshotSerializerBase<>).MakeGenericType(_context.TargetType)
                     .GetProperty("Provider")!.GetMethod!);
+                // A struct is reached through its address, which the interface call takes only with
+                // the constrained prefix.
+                if (_context.TargetType.IsValueType) _code.Emit(OpCodes.Constrained, _context.TargetType);
                 _code.Emit(OpCodes.Callvirt, typeof(ICustomizedSerialization).GetMethod("OnLoadSnapshot")!);
             }
 
@@ -315,6 +318,7 @@ public static class SerializerGenerator
                 _code.Emit(OpCodes.Ldarg_0);
                 _code.Emit(OpCodes.Callvirt, typeof(SnapshotSerializerBase<>).MakeGenericType(_context.TargetType)
                     .GetProperty("Provider")!.GetMethod!);
+                if (_context.TargetType.IsValueType) _code.Emit(OpCodes.Constrained, _context.TargetType);
                 _code.Emit(OpCodes.Callvirt, typeof(ICustomizedSerialization).GetMethod("OnSaveSnapshot")!);
             }
 

@@ -28,11 +28,13 @@ public class ObjectSchemaDocument : BsonDocument
     }
 
     /// <summary>
-    /// Wraps an existing document. _required and Properties stay new, empty objects that are not
-    /// attached to it, so AddProperty does not change the stored keys.
+    /// Wraps an existing document. Its stored required list and properties become _required and
+    /// Properties, so AddProperty and Clone work on them.
     /// </summary>
     public ObjectSchemaDocument(BsonDocument document) : base(document)
     {
+        if (TryGetValue("required", out var required)) _required = required.AsBsonArray;
+        if (TryGetValue("properties", out var properties)) Properties = properties.AsBsonDocument;
     }
 
     /// <summary>

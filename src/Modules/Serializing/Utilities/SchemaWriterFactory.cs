@@ -20,8 +20,10 @@ public static class SchemaWriterFactory
     /// </summary>
     public static SchemaWriter Create(TextWriter textWriter, Action<JsonWriterSettings>? settings = null)
     {
-        var jsonWriter = new JsonWriter(textWriter);
-        settings?.Invoke(jsonWriter.Settings);
+        // The writer freezes its settings, so the callback changes them before it is built.
+        var jsonSettings = new JsonWriterSettings();
+        settings?.Invoke(jsonSettings);
+        var jsonWriter = new JsonWriter(textWriter, jsonSettings);
         return new SchemaWriter(jsonWriter);
     }
 

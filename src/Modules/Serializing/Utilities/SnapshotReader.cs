@@ -199,7 +199,9 @@ public class SnapshotReader : IDisposable, IBsonReader
 			Source.SkipValue();
 		else
 		{
+			// The peeked name belongs to the skipped document, so it is dropped with it.
 			_peekedScope = false;
+			_peekedName  = null;
 
 			SkipToEndOfDocument();
 			ReadEndDocument();

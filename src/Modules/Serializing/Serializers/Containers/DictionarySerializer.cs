@@ -46,10 +46,15 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
         public void LoadSnapshot(ref IDictionary<TKey, TValue> target, SnapshotReader reader)
         {
             // Reaching the end of the enclosing document means there is no value for the
-            // dictionary.
-            if (reader.GetCurrentBsonType() == BsonType.EndOfDocument) target = null!;
+            // dictionary, and a stored null is a null dictionary.
+            if (reader.GetCurrentBsonType() is BsonType.EndOfDocument or BsonType.Null)
+            {
+                if (reader.GetCurrentBsonType() == BsonType.Null) reader.ReadNull();
+                target = null!;
+                return;
+            }
             // A missing dictionary is created, so the loader always has one to fill.
-            if (target == null && reader.GetCurrentBsonType() != BsonType.Null) NewInstance(out target);
+            if (target == null) NewInstance(out target);
 
             DictionaryLoader<TKey, TValue>.Load(target, reader, keySerializer, valueSerializer);
         }

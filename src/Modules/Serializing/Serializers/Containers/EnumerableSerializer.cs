@@ -22,16 +22,17 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
 
         protected override void OnLoadSnapshot(ref IEnumerable<TElement> target, SnapshotReader reader)
         {
-            // Targets that are already lists are loaded in place.
+            // Targets that are already lists, and not fixed ones such as arrays, are loaded in place.
             var loadTarget = target as IList<TElement>;
-            if (loadTarget == null)
+            if (loadTarget == null || loadTarget.IsReadOnly)
             {
                 // Any other sequence is copied into a new list with its existing elements first,
-                // and that list is loaded.
+                // and that list is loaded and becomes the target.
                 var newTarget = new List<TElement>();
                 newTarget.AddRange(target);
 
                 loadTarget = newTarget;
+                target = newTarget;
             }
 
             ListLoader<TElement>.Load(loadTarget, reader, ElementSerializer);

@@ -40,8 +40,13 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
         public void LoadSnapshot(ref IReadOnlyDictionary<TKey, TValue> target, SnapshotReader reader)
         {
             // Reaching the end of the enclosing document means there is no value for the
-            // dictionary.
-            if (reader.GetCurrentBsonType() == BsonType.EndOfDocument) target = null!;
+            // dictionary, and a stored null is a null dictionary.
+            if (reader.GetCurrentBsonType() is BsonType.EndOfDocument or BsonType.Null)
+            {
+                if (reader.GetCurrentBsonType() == BsonType.Null) reader.ReadNull();
+                target = null!;
+                return;
+            }
 
             // A read-only target cannot be filled, so loading goes into the target when it is also
             // mutable, or else into a new Dictionary.

@@ -27,7 +27,12 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
 
         public void LoadSnapshot(ref IReadOnlyDictionary<string, TValue> target, SnapshotReader reader)
         {
-            if (reader.GetCurrentBsonType() == BsonType.EndOfDocument) target = null!;
+            if (reader.GetCurrentBsonType() is BsonType.EndOfDocument or BsonType.Null)
+            {
+                if (reader.GetCurrentBsonType() == BsonType.Null) reader.ReadNull();
+                target = null!;
+                return;
+            }
 
             // Loading goes into the target if it is mutable, or else into a new Dictionary.
             IDictionary<string, TValue> virtualTarget = target as IDictionary<string, TValue> ?? new Dictionary<string, TValue>();

@@ -27,8 +27,15 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
 
         public void LoadSnapshot(ref IDictionary<string, TValue> target, SnapshotReader reader)
         {
+            // A stored null is a null dictionary.
+            if (reader.GetCurrentBsonType() == BsonType.Null)
+            {
+                reader.ReadNull();
+                target = null!;
+                return;
+            }
             // A missing dictionary is created, so the loader always has one to fill.
-            if (target == null && reader.GetCurrentBsonType() != BsonType.Null) NewInstance(out target);
+            if (target == null) NewInstance(out target);
 
             StringDictionaryLoader<TValue>.Load(target, reader, valueSerializer);
         }

@@ -21,9 +21,10 @@ public static class ArraySerializationExtensions
 		if (!targetType.IsArray) return null;
 
 		// Built through the injection provider so the serializer's own dependencies are injected.
-		// Rank-1 arrays get ArraySerializer over the element type.
-		return (ISnapshotSerializer)injections.NewObject((targetType.GetArrayRank() == 1
-														? typeof(ArraySerializer<>)
-														: typeof(MatrixSerializer<,>)).MakeGenericType(targetType.GetElementType()!)!)!;
+		// Rank-1 arrays get ArraySerializer over the element type; others get MatrixSerializer over
+		// the array type and the element type.
+		return (ISnapshotSerializer)injections.NewObject(targetType.GetArrayRank() == 1
+														? typeof(ArraySerializer<>).MakeGenericType(targetType.GetElementType()!)
+														: typeof(MatrixSerializer<,>).MakeGenericType(targetType, targetType.GetElementType()!))!;
 	}
 }

@@ -179,10 +179,9 @@ public class IntegerUnsigned32Serializer : PrimitiveSerializerBase<uint> {
         in uint target,
         SnapshotWriter writer
     ) {
-        // The value is cast to int before being widened, so values above int.MaxValue are stored
-        // as negative numbers, for example 4294967295 becomes -1. The load cast then restores them
-        // to the same bits.
-        writer.WriteInt64((int)target);
+        // Widened as it is, so values above int.MaxValue stay positive; the load cast also restores
+        // the negative numbers that such values were once stored as.
+        writer.WriteInt64(target);
     }
 }
 

@@ -139,6 +139,11 @@ public class MatrixSerializer<TMatrix, TElement>(
         int dimension,
         int[] indices
     ) {
+        // An empty first dimension was written as null, and leaves the array empty.
+        if (dimension == 0 && reader.GetCurrentBsonType() == MongoDB.Bson.BsonType.Null) {
+            reader.ReadNull();
+            return;
+        }
         reader.ReadStartArray();
         for (var i = 0; i < array.GetLength(dimension); i++) {
             indices[dimension] = i;
