@@ -255,7 +255,8 @@ public class SerializationTests
         Assert.Equal(typeof(Circle).AssemblyQualifiedName, document["Value"]["Main"]["!Type"].AsString);
 
         // A value with its own snapshot hooks has them called on the value itself.
-        Assert.Equal((4, 8), (RoundTrip(new Reading { Value = 4 }).Value, RoundTrip(new Reading { Value = 4 }).Doubled));
+        var reading = RoundTrip(new Reading { Value = 4 });
+        Assert.Equal((4, 8), (reading.Value, reading.Doubled));
     }
 
     [Fact]
