@@ -201,12 +201,12 @@ public class SerializationContext
         {
             // This is the target type parameter of the open serializer, such as List<T>, used to
             // map targetType's actual arguments onto the serializer's type parameters.
-            Type? getSerInterfaceGenericType = serType
+            Type? serTargetType = serType
                 .GetInterface(typeof(ISnapshotSerializer<>).Name)?.GetGenericArguments()[0];
             // The array is sized by the open serializer's own type parameters, which may be fewer
             // than targetType's arguments when the serializer fixes some of them.
             Type[] serGenericTypeArgs = new Type[serType.GetGenericArguments().Length];
-            GenericParameterInjector.Inject(targetType, getSerInterfaceGenericType!, serGenericTypeArgs);
+            GenericParameterInjector.Inject(targetType, serTargetType!, serGenericTypeArgs);
 
             Type actualSerType = serType.MakeGenericType(serGenericTypeArgs);
             return BuildAndCacheSerializer(actualSerType, targetType);

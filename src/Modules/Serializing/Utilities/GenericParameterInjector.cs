@@ -18,19 +18,19 @@ public class GenericParameterInjector
         }
         else
         {
-            var genericArguments1 = type.GetGenericArguments();
-            var genericArguments2 = definition.GetGenericArguments();
+            var typeArguments = type.GetGenericArguments();
+            var definitionArguments = definition.GetGenericArguments();
             // Only the counts are compared. Two non-generic types pass, and nothing is injected.
-            if (!(genericArguments1.Length == genericArguments2.Length))
+            if (typeArguments.Length != definitionArguments.Length)
                 throw new Exception("Generic arguments of target type and serializer interface do not match.");
-            for (int index = 0; index < genericArguments1.Length; ++index)
+            for (int index = 0; index < typeArguments.Length; ++index)
             {
-                Type type1 = genericArguments1[index];
-                Type definition1 = genericArguments2[index];
-                if (definition1.IsGenericTypeParameter)
-                    arguments[definition1.GenericParameterPosition] = type1;
+                Type typeArgument = typeArguments[index];
+                Type definitionArgument = definitionArguments[index];
+                if (definitionArgument.IsGenericTypeParameter)
+                    arguments[definitionArgument.GenericParameterPosition] = typeArgument;
                 else
-                    Inject(type1, definition1, arguments);
+                    Inject(typeArgument, definitionArgument, arguments);
             }
         }
     }

@@ -50,11 +50,11 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
 
             // A read-only target cannot be filled, so loading goes into the target when it is also
             // mutable, or else into a new Dictionary.
-            IDictionary<TKey, TValue> virtualTarget = target as IDictionary<TKey, TValue> ?? new Dictionary<TKey, TValue>();
-            DictionaryLoader<TKey, TValue>.Load(virtualTarget, reader, keySerializer, valueSerializer);
+            IDictionary<TKey, TValue> loadTarget = target as IDictionary<TKey, TValue> ?? new Dictionary<TKey, TValue>();
+            DictionaryLoader<TKey, TValue>.Load(loadTarget, reader, keySerializer, valueSerializer);
             // Dictionary<K,V> implements both interfaces, so the loaded dictionary always becomes
             // the target when a new one was created.
-            if (virtualTarget is IReadOnlyDictionary<TKey, TValue> loadedTarget) target = loadedTarget;
+            if (loadTarget is IReadOnlyDictionary<TKey, TValue> loadedTarget) target = loadedTarget;
         }
 
         public void SaveSnapshot(in IReadOnlyDictionary<TKey, TValue> target, SnapshotWriter writer)

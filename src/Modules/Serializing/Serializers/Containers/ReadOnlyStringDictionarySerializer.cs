@@ -35,11 +35,11 @@ namespace Veltedor.Modules.Serializing.Serializers.Containers
             }
 
             // Loading goes into the target if it is mutable, or else into a new Dictionary.
-            IDictionary<string, TValue> virtualTarget = target as IDictionary<string, TValue> ?? new Dictionary<string, TValue>();
-            StringDictionaryLoader<TValue>.Load(virtualTarget, reader, valueSerializer);
+            IDictionary<string, TValue> loadTarget = target as IDictionary<string, TValue> ?? new Dictionary<string, TValue>();
+            StringDictionaryLoader<TValue>.Load(loadTarget, reader, valueSerializer);
             // The loaded dictionary replaces the target when the target could not be filled
             // directly.
-            if (virtualTarget is IReadOnlyDictionary<string, TValue> loadedTarget) target = loadedTarget;
+            if (loadTarget is IReadOnlyDictionary<string, TValue> loadedTarget) target = loadedTarget;
         }
 
         public void SaveSnapshot(in IReadOnlyDictionary<string, TValue> target, SnapshotWriter writer)
