@@ -4,7 +4,7 @@ using Veltedor.Modules.Serializing.Utilities;
 namespace Veltedor.Modules.Serializing;
 
 /// <summary>
-/// Warps convinient extension methods for serialization operations.
+/// Wraps convenient extension methods for serialization operations.
 /// </summary>
 public static class SerializationProviderExtensions
 {

@@ -102,8 +102,7 @@ public static class SerializerGenerator
         // Build closes each method body and registers its override, and it has to run before
         // CreateType seals the type.
         builders.ForEach(builder => builder.Build());
-        var type = typeBuilder.CreateType()!;
-        return type;
+        return typeBuilder.CreateType()!;
     }
 
     /// <summary>
@@ -378,7 +377,7 @@ public static class SerializerGenerator
     }
 
     /// <summary>
-    /// Emits GenerateJsonSchema(SchemaWriter). It writes a dictionary type with one sub-document
+    /// Emits GenerateJsonSchema(SchemaWriter). It writes an object type with one sub-document
     /// per member under "properties", marks every member as required and allows no additional
     /// properties.
     /// </summary>
@@ -405,7 +404,7 @@ public static class SerializerGenerator
             _fieldDocumentationProvider.SetCustomAttribute(AttributeInjection);
 
             _method = _context.TypeBuilder.DefineMethod("GenerateJsonSchema",
-                MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig,
+                MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig,
                 CallingConventions.Standard, typeof(void), new[] { typeof(SchemaWriter) });
 
             _code = _method.GetILGenerator();

@@ -29,11 +29,11 @@ namespace Veltedor.Modules.Serializing.Serializers.Primitives
             {
                 // A single token means no assembly name was stored, so the type is resolved with
                 // Type.GetType alone.
-                case 1: target = (Type.GetType(tokens[0]) ?? throw new Exception($"Failed to load type \"{tokens[0]}\" within the snapshot.")); break;
+                case 1: target = Type.GetType(tokens[0]) ?? throw new Exception($"Failed to load type \"{tokens[0]}\" within the snapshot."); break;
                 default:
                     {
                         var assembly = System.Reflection.Assembly.Load(tokens[1]);
-                        target = (assembly.GetType(tokens[0]) ?? throw new Exception($"Failed to load type \"{tokens[0]}\" within the snapshot."));
+                        target = assembly.GetType(tokens[0]) ?? throw new Exception($"Failed to load type \"{tokens[0]}\" within the snapshot.");
                         break;
                     }
             }
