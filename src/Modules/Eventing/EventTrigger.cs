@@ -30,18 +30,17 @@ internal static class EventTriggerCompiler
 		var arguments = delegateInvoker.GetParameters().Select(parameter => parameter.ParameterType).ToArray();
 
 		var invokerBuilder = instanceBuilder.DefineMethod(nameof(IWeakEvent<Action>.Invoke), MethodAttributes.Public,
-			CallingConventions.Standard, delegateInvoker.ReturnType,
-			delegateInvoker.GetParameters().Select(parameter => parameter.ParameterType).ToArray());
+			CallingConventions.Standard, delegateInvoker.ReturnType, arguments);
 		var code = invokerBuilder.GetILGenerator();
 
 		// EmitForEach takes the enumerator itself, so the loader only leaves the handler sequence.
 		code.EmitForEach(delegateType,
-			enumeratorLoader: _ =>
+			emitEnumerable: _ =>
 			{
 				code.LoadArgument0();
 				code.LoadField(fieldEvent);
 			},
-			enumerationAction: _ =>
+			emitIteration: _ =>
 			{
 				// Argument 0 is the trigger instance, so the delegate's own arguments start at
 				// index 1. For example, a two-parameter delegate loads arguments 1 and 2.

@@ -37,25 +37,25 @@ public static class TypeExtensions
             
             // Fallback scan compares definitions or exact types when the name lookup did not
             // settle it.
-            foreach (var interfaces in type.GetInterfaces())
+            foreach (var candidate in type.GetInterfaces())
             {
                 if (isGeneric)
                 {
-                    if (!interfaces.IsGenericType)
+                    if (!candidate.IsGenericType)
                         continue;
 
-                    if (interfaces.GetGenericTypeDefinition() != interfaceType)
+                    if (candidate.GetGenericTypeDefinition() != interfaceType)
                         continue;
                     
-                    matchedInterfaceType = interfaces;
+                    matchedInterfaceType = candidate;
                     
                     return true;
                 }
                 
-                if (interfaces != interfaceType)
+                if (candidate != interfaceType)
                     continue;
                 
-                matchedInterfaceType = interfaces;
+                matchedInterfaceType = candidate;
                     
                 return true;
             }

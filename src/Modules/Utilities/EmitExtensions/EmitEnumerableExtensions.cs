@@ -6,21 +6,21 @@ namespace Veltedor.Modules.Utilities.EmitExtensions;
 
 public static class EmitEnumerableExtensions {
     /// <summary>
-    /// The enumerator stays on the stack for the whole loop. enumerationAction receives Current on
+    /// The enumerator stays on the stack for the whole loop. emitIteration receives Current on
     /// top and must consume it, leaving only the enumerator.
     /// </summary>
     public static void EmitForEach(this ILGenerator code, Type elementType,
-        Action<ILGenerator> enumeratorLoader, Action<ILGenerator> enumerationAction) {
+        Action<ILGenerator> emitEnumerable, Action<ILGenerator> emitIteration) {
         // The loader must leave an IEnumerable of elementType. GetEnumerator is called through
         // that interface.
-        enumeratorLoader(code);
+        emitEnumerable(code);
         {
             var method = typeof(IEnumerable<>).MakeGenericType(elementType).GetMethod(nameof(IEnumerable<object>.GetEnumerator))!;
             EmitExtension.CallVirtual(code, method);
         }
-        var getNextItemMethod =
+        var moveNextMethod =
             typeof(IEnumerator).GetMethod(nameof(IEnumerator.MoveNext))!;
-        var getCurrentItemMethod =
+        var getCurrentMethod =
             typeof(IEnumerator<>).MakeGenericType(elementType).GetProperty(nameof(IEnumerator<object>.Current))!.GetMethod!;
 
         var cycleStart = code.DefineLabel();
@@ -28,15 +28,15 @@ public static class EmitEnumerableExtensions {
 
         code.MarkLabel(cycleStart);
 
-        // getNextItemMethod(enumerator)
+        // moveNextMethod(enumerator)
         code.Emit(OpCodes.Dup);
-        EmitExtension.CallVirtual(code, getNextItemMethod);
+        EmitExtension.CallVirtual(code, moveNextMethod);
         code.BreakIfFalse(cycleEnd);
 
         code.Emit(OpCodes.Dup);
-        EmitExtension.CallVirtual(code, getCurrentItemMethod);
+        EmitExtension.CallVirtual(code, getCurrentMethod);
 
-        enumerationAction(code);
+        emitIteration(code);
 
         code.Break(cycleStart);
 
