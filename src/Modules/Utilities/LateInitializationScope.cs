@@ -48,7 +48,7 @@ public class LateInitializationScope : IDisposable
 			return;
 
 		// When the pool is full, the scope is simply left for the collector.
-		if (!(Scopes.Count < MaximumStoredScopes))
+		if (Scopes.Count >= MaximumStoredScopes)
 			return;
 
 		// From here New and Merge throw until the scope is rented again.

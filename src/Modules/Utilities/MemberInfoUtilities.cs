@@ -53,15 +53,13 @@ public static class MemberInfoUtilities
     /// </summary>
     public static bool TryGetValueType(this MemberInfo member, [NotNullWhen(true)] out Type? type)
     {
-        var nullableType = member switch
+        type = member switch
         {
             FieldInfo field => field.FieldType,
             PropertyInfo property => property.PropertyType,
             _ => null
         };
-        
-        type = nullableType;
 
-        return nullableType is not null;
+        return type is not null;
     }
 }

@@ -54,7 +54,7 @@ public class RefCollection<TValue> : IRefCollection<TValue>, IReadOnlyRefCollect
             {
                 // Doubles from 4, capped at the largest array length .NET allows.
                 var length = _elements.Length == 0 ? 4 : 2 * _elements.Length;
-                if ((uint)length > 0x7FFFFFC7U) length = 0x7FFFFFC7;
+                if ((uint)length > Array.MaxLength) length = Array.MaxLength;
 
                 var copy = new Element[length];
                 // Count plus free slots is the used prefix, since every index below it was once
