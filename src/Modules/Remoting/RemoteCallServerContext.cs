@@ -42,8 +42,8 @@ public class RemoteCallServerContext
         inbound.Locate("Target");
         Serialization.RequireSerializer<Guid>().LoadSnapshot(out var targetGuid, inbound);
 
-        var target = GetServer(targetGuid);
-        if (target is null)
+        var server = GetServer(targetGuid);
+        if (server is null)
             throw new Exception($"Cannot find remote server with ID '{targetGuid}'.");
 
         inbound.Locate("Method");
@@ -53,7 +53,7 @@ public class RemoteCallServerContext
         inbound.ReadStartArray();
         // The reply document is opened here and closed below, around what the server writes.
         outbound.WriteStartDocument();
-        var result = target.HandleRemoteCall(methodId, inbound, outbound);
+        var result = server.HandleRemoteCall(methodId, inbound, outbound);
         // Arguments left unread, such as those of a method that was not found, are skipped.
         while (inbound.ReadBsonType() != BsonType.EndOfDocument) inbound.SkipValue();
         inbound.ReadEndArray();
