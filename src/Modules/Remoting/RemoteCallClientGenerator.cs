@@ -17,19 +17,19 @@ public static class RemoteCallClientGenerator
 {
     public static Type GetClientType(Type targetType)
     {
-        return CachedServerTypes.GetDynamicType(targetType);
+        return CachedClientTypes.GetDynamicType(targetType);
     }
 
     /// <summary>
     /// RunAndCollect lets the runtime unload generated types once nothing references them.
     /// </summary>
-    private static readonly DynamicTypeCache CachedServerTypes = new(
+    private static readonly DynamicTypeCache CachedClientTypes = new(
         GenerateClientType, AssemblyBuilderAccess.RunAndCollect
     );
 
     private static Type GenerateClientType(ModuleBuilder module, Type targetType)
     {
-        var targetTypeBuilder = module.DefineType(
+        var typeBuilder = module.DefineType(
             $"GeneratedRemoteClient_{targetType}",
             TypeAttributes.Public |
             TypeAttributes.AutoClass |
@@ -37,9 +37,9 @@ public static class RemoteCallClientGenerator
             TypeAttributes.BeforeFieldInit,
             targetType
         );
-        targetTypeBuilder.AddInterfaceImplementation(typeof(IRemoteCallClient));
+        typeBuilder.AddInterfaceImplementation(typeof(IRemoteCallClient));
 
-        var context = new ClassContext(targetType, targetTypeBuilder);
+        var context = new ClassContext(targetType, typeBuilder);
 
         GeneratePropertyTarget(context);
         GeneratePropertyContext(context);
@@ -55,7 +55,7 @@ public static class RemoteCallClientGenerator
 
         GenerateConstructor(context);
 
-        return targetTypeBuilder.CreateType();
+        return typeBuilder.CreateType();
     }
 
     private static void GenerateConstructor(ClassContext context)
@@ -182,12 +182,9 @@ public static class RemoteCallClientGenerator
     {
         var propertyInfo = typeof(IRemoteCallClient).GetProperty(nameof(IRemoteCallClient.Target))!;
 
-        // Family | FamANDAssem together give FamORAssem, the protected internal accessibility, on
-        // the explicit getter.
         var methodBuilder = context.TypeBuilder.DefineMethod(
             $"get_{propertyInfo.Name}",
-            MethodAttributes.Family |
-            MethodAttributes.FamANDAssem |
+            MethodAttributes.Public |
             MethodAttributes.Virtual |
             MethodAttributes.HideBySig |
             MethodAttributes.SpecialName,
@@ -209,8 +206,7 @@ public static class RemoteCallClientGenerator
 
         var methodBuilder = context.TypeBuilder.DefineMethod(
             $"get_{propertyInfo.Name}",
-            MethodAttributes.Family |
-            MethodAttributes.FamANDAssem |
+            MethodAttributes.Public |
             MethodAttributes.Virtual |
             MethodAttributes.HideBySig |
             MethodAttributes.SpecialName,

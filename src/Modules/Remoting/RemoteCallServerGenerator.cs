@@ -21,15 +21,15 @@ public static class RemoteCallServerGenerator
 
     private static Type GenerateServerType(ModuleBuilder module, Type targetType)
     {
-        var targetTypeBuilder = module.DefineType(
+        var typeBuilder = module.DefineType(
             $"GeneratedRemoteServer_{targetType}",
             TypeAttributes.Public |
             TypeAttributes.AutoClass |
             TypeAttributes.AnsiClass |
             TypeAttributes.BeforeFieldInit
         );
-        targetTypeBuilder.AddInterfaceImplementation(typeof(IRemoteCallServer<>).MakeGenericType(targetType));
-        var context = new ClassContext(targetType, targetTypeBuilder);
+        typeBuilder.AddInterfaceImplementation(typeof(IRemoteCallServer<>).MakeGenericType(targetType));
+        var context = new ClassContext(targetType, typeBuilder);
 
         GenerateTargetProperty(context);
 
@@ -48,7 +48,7 @@ public static class RemoteCallServerGenerator
         GenerateRemoteCallHandler(context);
         GenerateConstructor(context);
 
-        return targetTypeBuilder.CreateType();
+        return typeBuilder.CreateType();
     }
 
     private static void GenerateConstructor(ClassContext context)
@@ -67,8 +67,7 @@ public static class RemoteCallServerGenerator
             .TypeBuilder
             .DefineMethod(
                 $"get_{nameof(IRemoteCallServer.RemoteMethods)}",
-                MethodAttributes.Family |
-                MethodAttributes.FamANDAssem |
+                MethodAttributes.Public |
                 MethodAttributes.Virtual |
                 MethodAttributes.HideBySig |
                 MethodAttributes.SpecialName,
@@ -130,10 +129,10 @@ public static class RemoteCallServerGenerator
 
     private static MethodBuilder BuildRedirectorMethod(ClassContext context, MethodInfo targetMethod)
     {
-        var targetType = context.TypeBuilder;
+        var typeBuilder = context.TypeBuilder;
         // Each redirector has the uniform signature (SnapshotReader arguments, SnapshotWriter
         // result), so the handler can call any of them the same way.
-        var methodBuilder = targetType.DefineMethod(
+        var methodBuilder = typeBuilder.DefineMethod(
             $"Redirector_{targetMethod.Name}",
             MethodAttributes.Public,
             typeof(void),
@@ -207,8 +206,7 @@ public static class RemoteCallServerGenerator
         var handler = context.TypeBuilder
             .DefineMethod(
                 nameof(IRemoteCallServer.HandleRemoteCall),
-                MethodAttributes.Family |
-                MethodAttributes.FamANDAssem |
+                MethodAttributes.Public |
                 MethodAttributes.Virtual,
                 typeof(bool),
                 [
@@ -271,24 +269,23 @@ public static class RemoteCallServerGenerator
 
         // The getter returns the generic target type, and the override binds it to
         // IRemoteCallServer<T>.Target.
-        var property = context.TypeBuilder.DefineMethod(
+        var getter = context.TypeBuilder.DefineMethod(
             "get_Target",
-            MethodAttributes.Family |
-            MethodAttributes.FamANDAssem |
+            MethodAttributes.Public |
             MethodAttributes.Virtual |
             MethodAttributes.HideBySig |
             MethodAttributes.SpecialName,
             targetType, Type.EmptyTypes
         );
 
-        var code = property.GetILGenerator();
+        var code = getter.GetILGenerator();
 
         code.LoadArgument0();
         code.LoadField(context.FieldTarget);
         code.MethodReturn();
 
         context.TypeBuilder.DefineMethodOverride(
-            property,
+            getter,
             interfaceType.GetProperty("Target")!.GetMethod!
         );
     }
