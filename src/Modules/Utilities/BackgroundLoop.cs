@@ -5,7 +5,7 @@ namespace Veltedor.Modules.Utilities;
 /// </summary>
 public class BackgroundLoop(Func<CancellationToken, Task> action)
 {
-	private (Task, CancellationTokenSource)? _worker;
+	private (Task Task, CancellationTokenSource Cancellation)? _worker;
 	private readonly object _lock = new();
 
 	public bool IsRunning => _worker.HasValue;
@@ -46,7 +46,7 @@ public class BackgroundLoop(Func<CancellationToken, Task> action)
 
 	public async Task Stop()
 	{
-		(Task, CancellationTokenSource)? worker;
+		(Task Task, CancellationTokenSource Cancellation)? worker;
 		lock (_lock)
 		{
 			worker = _worker;
@@ -58,7 +58,7 @@ public class BackgroundLoop(Func<CancellationToken, Task> action)
 
 		// Only signals cancellation, then releases the source; the returned task does not wait for
 		// the running action to finish.
-		await worker.Value.Item2.CancelAsync();
-		worker.Value.Item2.Dispose();
+		await worker.Value.Cancellation.CancelAsync();
+		worker.Value.Cancellation.Dispose();
 	}
 }

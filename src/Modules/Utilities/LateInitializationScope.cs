@@ -18,7 +18,7 @@ public class LateInitializationScope : IDisposable
 	public delegate void LateInitializer(object item, LateInitializationScope scope, object? data);
 
 	private bool _isRecycled;
-	private readonly Stack<(object, LateInitializer, object?)> _objects = new();
+	private readonly Stack<(object Item, LateInitializer Initializer, object? Data)> _objects = new();
 	private LateInitializationScope() { }
 
 	private static readonly ConcurrentBag<LateInitializationScope> Scopes = [ ];
@@ -29,7 +29,7 @@ public class LateInitializationScope : IDisposable
 	public int Count => _objects.Count;
 
 	public IEnumerable<(object Item, object? Data)> UninitializedObjects =>
-		_objects.Select(item => (item.Item1, item.Item3));
+		_objects.Select(item => (item.Item, item.Data));
 
 	/// <summary>
 	/// Invoke all of the register <see cref="LateInitializer"/>s before recycling this instance
@@ -39,7 +39,7 @@ public class LateInitializationScope : IDisposable
 		// Initializers run newest first; one that calls New on this scope pushes onto the same
 		// stack and is run in this loop.
 		while (_objects.TryPop(out var value))
-			value.Item2(value.Item1, this, value.Item3);
+			value.Initializer(value.Item, this, value.Data);
 
 		_objects.Clear();
 		
