@@ -135,9 +135,9 @@ public class Entity : WorkspaceObject, IInjectionProvider
     /// A lookup table that manages dependent components and updates dependencies.
     /// </summary>
     private readonly DependencyUpdater _dependencies = new DependencyUpdater(dependency =>
-        dependency.Item2 == null
-        && dependency.Item1.IsAssignableTo(typeof(Component))
-        && Attribute.IsDefined(dependency.Item3!, typeof(ComponentDependencyAttribute)));
+        dependency.Key == null
+        && dependency.Type.IsAssignableTo(typeof(Component))
+        && Attribute.IsDefined(dependency.Member, typeof(ComponentDependencyAttribute)));
 
     #endregion
 }
